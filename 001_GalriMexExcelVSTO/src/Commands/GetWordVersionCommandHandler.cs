@@ -1,0 +1,36 @@
+using System.Threading;
+using System.Threading.Tasks;
+using GalriMex.Office.Shared.Contracts;
+using GalriMex.Office.Shared.Models;
+
+namespace GalriMex.Excel.VSTO.Commands
+{
+    public class GetWordVersionCommandHandler : ICommandHandler
+    {
+        private readonly ThisAddIn _addIn;
+
+        public GetWordVersionCommandHandler(ThisAddIn addIn)
+        {
+            _addIn = addIn;
+        }
+
+        public string Action => "GET_WORD_VERSION";
+
+        public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
+        {
+            // This reads the host application's version string; a missing or empty value is
+            // reported as failure.
+            string version = _addIn.Application?.Version;
+            if (string.IsNullOrEmpty(version))
+            {
+                return Task.FromResult(BridgeResponse.Fail(
+                    message.Id,
+                    Action,
+                    "UNEXPECTED_ERROR",
+                    "Word version could not be read."));
+            }
+
+            return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { wordVersion = version }));
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using GalriMex.Office.Shared.Contracts;
+using GalriMex.Office.Shared.LocalRepository;
+using GalriMex.Office.Shared.Models;
+using GalriMex.PowerPoint.VSTO.Integration;
+
+namespace GalriMex.PowerPoint.VSTO.Commands
+{
+    public class ImportToRepositoryCommandHandler : ICommandHandler
+    {
+        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly LocalFileService _localFileService;
+
+        public ImportToRepositoryCommandHandler(PowerPointInteropService PowerPointInteropService,
+                                                LocalFileService localFileService)
+        {
+            _PowerPointInteropService = PowerPointInteropService;
+            _localFileService = localFileService;
+        }
+
+        public string Action => "IMPORT_TO_REPOSITORY";
+
+        public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
+        {
+            var recordId = message.Payload?["recordId"]?.ToString();
+
+            if (string.IsNullOrEmpty(recordId))
+            {
+                return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
+                    BridgeErrorCode.UNEXPECTED_ERROR,
+                    "Payload is missing \"recordId\"."));
+            }
+
+            try
+            {
+                var (docBytes, fileName) = _PowerPointInteropService.GetActiveDocumentBytes();
+                var repositoryPath = _localFileService.SaveBytesToRepository(recordId, fileName, docBytes);
+                return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { localFilePath = repositoryPath }));
+            }
+            catch (InvalidOperationException ex)
+            {
+                return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
+                    BridgeErrorCode.NO_ACTIVE_DOCUMENT, ex.Message));
+            }
+            catch (Exception ex)
+            {
+                return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
+                    BridgeErrorCode.UNEXPECTED_ERROR, ex.Message));
+            }
+        }
+    }
+}

@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
+using GalriMex.Office.Shared;
+using GalriMex.Office.Shared.Contracts;
+using GalriMex.Office.Shared.LocalRepository;
+using GalriMex.Office.Shared.Models;
+using GalriMex.Word.VSTO.Integration;
+
+namespace GalriMex.Word.VSTO.Commands
+{
+    public class ListLocalDocumentsCommandHandler : ICommandHandler
+    {
+        private static readonly HashSet<string> SupportedExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ".docx", ".docm", ".dotx", ".dotm"
+        };
+
+        private readonly LocalFileService _localFileService;
+        private readonly WordInteropService? _interopService;
+
+        public ListLocalDocumentsCommandHandler(LocalFileService localFileService, WordInteropService? interopService = null)
+        {
+            _localFileService = localFileService;
+            _interopService = interopService;
+        }
+
+        public string Action => "LIST_LOCAL_DOCUMENTS";
+
+        public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
+        {
+            try
+            {
+                _localFileService.EnsureRootFolderExists();
+
+                var files = Directory.EnumerateFiles(_localFileService.RootFolder)
+                    .Where(IsSupportedWordFile)
+                    .Select(ReadDocument)
+                    .OrderByDescending(d => d.LastWriteTimeUtc)
+                    .ToList();
+
+                return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
+                {
+                    rootFolder = _localFileService.RootFolder,
+                    files
+                }));
+            }
+            catch (Exception ex)
+            {
+                return Task.FromResult(BridgeResponse.Fail(
+                    message.Id,
+                    Action,
+                    "UNEXPECTED_ERROR",
+                    ex.Message,
+                    null));
+            }
+        }
+
+        private static bool IsSupportedWordFile(string path)
+        {
+            var name = Path.GetFileName(path);
+            if (string.IsNullOrEmpty(name) || name.StartsWith("~$", StringComparison.Ordinal))
+            {
+                return false;
+            }
+
+            return SupportedExtensions.Contains(Path.GetExtension(path));
+        }
+
+        private LocalDocumentInfo ReadDocument(string path)
+        {
+            var info = new FileInfo(path);
+            Dictionary<string, string> props = ReadCustomProperties(path, out var error, out var transientReadError);
+            var recordId = Get(props, "CyreZo_ID");
+            if (string.IsNullOrEmpty(recordId))
+            {
+                recordId = Get(props, "GalriMex_RecordId");
+            }
+
+            var localCopy = string.IsNullOrEmpty(recordId) ? null : _localFileService.CheckLocalCopy(recordId);
+            // The local-copy status takes precedence; the document's own properties are the fallback.
+            var localRevision = FirstNonEmpty(
+                localCopy?.LocalRevision,
+                Get(props, "GalriMex_LocalRevision"));
+            var lastSyncedRevision = FirstNonEmpty(
+                localCopy?.LastSyncedRevision,
+                Get(props, "GalriMex_LastSyncedRevision"));
+            var documentName = FirstNonEmpty(
+                Get(props, "CyreZo_DocumentName"),
+                Get(props, "GalriMex_TemplateName"),
+                Path.GetFileNameWithoutExtension(path));
+            var udin = FirstNonEmpty(
+                Get(props, "CyreZo_UDIN"),
+                Get(props, "GalriMex_DocNumber"));
+
+            var (isOpen, isModified) = _interopService?.GetDocumentOpenStatus(path) ?? (false, false);
+
+            return new LocalDocumentInfo
+            {
+                FileName = info.Name,
+                Path = info.FullName,
+                Extension = info.Extension,
+                SizeBytes = info.Length,
+                LastWriteTimeUtc = info.LastWriteTimeUtc,
+
+                Client = Get(props, "CyreZo_Client"),
+                Category = FirstNonEmpty(Get(props, "CyreZo_Category"), Get(props, "GalriMex_TemplateCategory")),
+                DocumentName = documentName,
+                Period = Get(props, "CyreZo_Period"),
+                CyreZoId = recordId,
+                Udin = udin,
+                TemplateId = FirstNonEmpty(Get(props, "CyreZo_TemplateID"), Get(props, "GalriMex_TemplateId")),
+                Project = Get(props, "CyreZo_Project"),
+                Task = Get(props, "CyreZo_Task"),
+                ServerUrl = Get(props, "CyreZo_ServerURL"),
+                LastSync = Get(props, "CyreZo_LastSync"),
+                DocumentVersion = FirstNonEmpty(Get(props, "CyreZo_DocumentVersion"), Get(props, "GalriMex_LastSyncedRemoteVersion")),
+
+                SyncStatus = localCopy?.Status ?? Get(props, "GalriMex_SyncStatus"),
+                LocalRevision = localRevision,
+                LastSyncedRevision = lastSyncedRevision,
+                PendingUpload = Get(props, "GalriMex_PendingUpload"),
+
+                IsOpen = isOpen,
+                IsModified = isModified,
+
+                HasMetadata = props.Keys.Any(k => k.StartsWith("CyreZo_", StringComparison.OrdinalIgnoreCase)
+                                                  || k.StartsWith("GalriMex_", StringComparison.OrdinalIgnoreCase)),
+                Error = error,
+                TransientReadError = transientReadError
+            };
+        }
+
+        /// <summary>
+        /// Reads every &lt;property&gt; element in the package's docProps/custom.xml part,
+        /// taking the value of its first child element (empty when there is none).
+        ///
+        /// Word may be saving the file while it is read, so transient read failures are
+        /// retried a few times; if they persist, the error is reported on the document
+        /// together with whatever properties were read.
+        /// </summary>
+        private static Dictionary<string, string> ReadCustomProperties(string path, out string? error, out bool transientReadError)
+        {
+            error = null;
+            transientReadError = false;
+            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+            const int maxAttempts = 5;
+            for (var attempt = 1; attempt <= maxAttempts; attempt++)
+            {
+                try
+                {
+                    using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                    using var archive = new ZipArchive(fs, ZipArchiveMode.Read, leaveOpen: false);
+                    var entry = archive.GetEntry("docProps/custom.xml");
+                    if (entry == null)
+                    {
+                        return result;
+                    }
+
+                    using var entryStream = entry.Open();
+                    var xml = XDocument.Load(entryStream);
+                    XNamespace ns = "http://schemas.openxmlformats.org/officeDocument/2006/custom-properties";
+                    foreach (var prop in xml.Descendants(ns + "property"))
+                    {
+                        var name = (string?)prop.Attribute("name");
+                        if (string.IsNullOrEmpty(name))
+                        {
+                            continue;
+                        }
+
+                        var valueElement = prop.Elements().FirstOrDefault();
+                        result[name!] = valueElement?.Value ?? string.Empty;
+                    }
+
+                    return result;
+                }
+                catch (Exception ex) when (IsTransientReadException(ex) && attempt < maxAttempts)
+                {
+                    Thread.Sleep(150);
+                }
+                catch (Exception ex)
+                {
+                    if (IsTransientReadException(ex))
+                    {
+                        transientReadError = true;
+                        error = "The document is currently being saved or is open in Word. Refresh after a moment.";
+                    }
+                    else
+                    {
+                        error = ex.Message;
+                    }
+                    return result;
+                }
+            }
+
+            return result;
+        }
+
+        private static bool IsTransientReadException(Exception ex)
+        {
+            return ex is IOException
+                || ex is UnauthorizedAccessException
+                || ex is InvalidDataException
+                || ex is XmlException;
+        }
+
+        private static string Get(IDictionary<string, string> props, string key)
+        {
+            return props.TryGetValue(key, out var value) ? value ?? string.Empty : string.Empty;
+        }
+
+        private static string FirstNonEmpty(params string[] values)
+        {
+            return values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? string.Empty;
+        }
+
+        public class LocalDocumentInfo
+        {
+            public string FileName { get; set; }
+
+            public string Path { get; set; }
+
+            public string Extension { get; set; }
+
+            public long SizeBytes { get; set; }
+
+            public DateTime LastWriteTimeUtc { get; set; }
+
+            public string Client { get; set; }
+
+            public string Category { get; set; }
+
+            public string DocumentName { get; set; }
+
+            public string Period { get; set; }
+
+            public string CyreZoId { get; set; }
+
+            public string Udin { get; set; }
+
+            public string TemplateId { get; set; }
+
+            public string Project { get; set; }
+
+            public string Task { get; set; }
+
+            public string ServerUrl { get; set; }
+
+            public string LastSync { get; set; }
+
+            public string DocumentVersion { get; set; }
+
+            public string SyncStatus { get; set; }
+
+            public string LocalRevision { get; set; }
+
+            public string LastSyncedRevision { get; set; }
+
+            public string PendingUpload { get; set; }
+
+            public bool IsOpen { get; set; }
+
+            public bool IsModified { get; set; }
+
+            public bool HasMetadata { get; set; }
+
+            public string Error { get; set; }
+
+            public bool TransientReadError { get; set; }
+        }
+    }
+}

@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Office.Interop.Excel;
-using GalriMex.Office.Shared.Dto;
 using GalriMex.Office.Shared.LocalRepository;
 using GalriMex.Office.Shared.Models;
 using GalriMex.Office.Shared.Utilities;

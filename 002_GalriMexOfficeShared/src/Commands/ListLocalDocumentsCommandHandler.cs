@@ -105,7 +105,7 @@ namespace GalriMex.Office.Shared.Commands
             }
 
             // Without a record id there is no repository copy to check. Sync status then comes
-            // from the file's own property.
+            // from the file's own property, as it does when the record has no sidecar.
             var localStatus = string.IsNullOrEmpty(recordId)
                 ? null
                 : _localFileService.CheckLocalCopy(recordId);
@@ -120,7 +120,7 @@ namespace GalriMex.Office.Shared.Commands
             var localRevision = FirstNonEmpty(localStatus == null ? null : localStatus.LocalRevision, Get(props, "GalriMex_LocalRevision"));
             var lastSyncedRevision = FirstNonEmpty(localStatus == null ? null : localStatus.LastSyncedRevision, Get(props, "GalriMex_LastSyncedRevision"));
             var pendingUpload = Get(props, "GalriMex_PendingUpload");
-            var syncStatus = localStatus == null ? Get(props, "GalriMex_SyncStatus") : localStatus.Status;
+            var syncStatus = localStatus?.Status ?? Get(props, "GalriMex_SyncStatus");
 
             // HasMetadata is true if any key has either prefix, even when its value is empty.
             return new LocalDocumentInfo

@@ -399,9 +399,9 @@ namespace GalriMex.Word.VSTO.TaskPane
                         switch (choice)
                         {
                             // No further action here. The save cancelled above stays cancelled.
-                            case SaveAsChoice.Overwrite:
+                            case SaveAsChoice.Cancel:
                                 break;
-                            case SaveAsChoice.LinkAndCheckout:
+                            case SaveAsChoice.UpdateToCyreZo:
                                 // An unregistered document starts a new profile, and only when
                                 // signed in. When signed out, the pane goes to login with the same
                                 // target passed as postLogin, and profiling is not started.
@@ -422,13 +422,13 @@ namespace GalriMex.Word.VSTO.TaskPane
                                     _taskPaneHost.NavigateActivePaneToRoute(isLoggedIn ? "?route=checkout" : "?route=login&postLogin=checkout");
                                 }
                                 break;
-                            case SaveAsChoice.SaveCopy:
+                            case SaveAsChoice.SaveAsNewDocument:
                                 _taskPaneHost.NavigateActivePaneToRoute(isLoggedIn ? "?route=save-copy" : "?route=login&postLogin=save-copy");
                                 break;
-                            case SaveAsChoice.ArchiveTemplate:
+                            case SaveAsChoice.SaveAsTemplate:
                                 _taskPaneHost.NavigateActivePaneToRoute(isLoggedIn ? "?route=archive-template" : "?route=login&postLogin=archive-template");
                                 break;
-                            case SaveAsChoice.ExportPdf:
+                            case SaveAsChoice.SaveAsPdf:
                                 // PDF export doesn't depend on login state and never opens the
                                 // side pane.
                                 Ribbon.GalriMexRibbon.ExportDocumentAsPdf(document);

@@ -9,4 +9,25 @@ namespace Microsoft.Office.Core
         msoCTPDockPositionBottom = 3,
         msoCTPDockPositionFloating = 4
     }
+
+    public enum MsoTriState
+    {
+        msoTrue = -1,
+        msoFalse = 0,
+        msoCTrue = 1,
+        msoTriStateMixed = -2,
+        msoTriStateToggle = -3
+    }
+
+    public enum MsoShapeType
+    {
+        msoAutoShape = 1,
+        msoChart = 3,
+        msoGroup = 6,
+        msoPicture = 13,
+        msoPlaceholder = 14,
+        msoTextBox = 17,
+        msoTable = 19,
+        msoGraphic = 28
+    }
 }

@@ -11,6 +11,10 @@ namespace GalriMex.Office.Shared.Models
         Image,
         Table,
         Chart,
-        Selection
+        Selection,
+        TextPlaceholder,
+        RichTextPlaceholder,
+        ImageFile,
+        NamedShape
     }
 }

@@ -25,7 +25,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             if (string.IsNullOrEmpty(recordId))
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR,
+                    BridgeErrorCodes.UnexpectedError,
                     "Payload is missing \"recordId\"."));
             }
 
@@ -37,12 +37,12 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             catch (InvalidOperationException ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.NO_ACTIVE_DOCUMENT, ex.Message));
+                    BridgeErrorCodes.NoActiveDocument, ex.Message));
             }
             catch (Exception ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR, ex.Message));
+                    BridgeErrorCodes.UnexpectedError, ex.Message));
             }
         }
     }

@@ -351,7 +351,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
             // A null name list reads all custom properties.
-            var props = _customPropertyService.ReadProperties(names: null);
+            var props = _customPropertyService.ReadProperties(keys: null);
             return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { properties = props }));
         }
     }

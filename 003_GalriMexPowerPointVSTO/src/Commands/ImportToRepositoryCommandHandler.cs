@@ -29,7 +29,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             if (string.IsNullOrEmpty(recordId))
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR,
+                    BridgeErrorCodes.UnexpectedError,
                     "Payload is missing \"recordId\"."));
             }
 
@@ -42,12 +42,12 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             catch (InvalidOperationException ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.NO_ACTIVE_DOCUMENT, ex.Message));
+                    BridgeErrorCodes.NoActiveDocument, ex.Message));
             }
             catch (Exception ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR, ex.Message));
+                    BridgeErrorCodes.UnexpectedError, ex.Message));
             }
         }
     }

@@ -55,7 +55,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             catch (Exception ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR, ex.Message));
+                    BridgeErrorCodes.UnexpectedError, ex.Message));
             }
         }
 
@@ -118,7 +118,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 LastSyncedRevision = lastSyncedRevision,
                 PendingUpload = pendingUpload,
                 IsOpen = openStatus.IsOpen,
-                IsModified = openStatus.IsModified,
+                IsModified = openStatus.IsDirty,
                 HasMetadata = props.Keys.Any(k => k.StartsWith("CyreZo_", StringComparison.OrdinalIgnoreCase) || k.StartsWith("GalriMex_", StringComparison.OrdinalIgnoreCase)),
                 Error = error,
                 TransientReadError = transientReadError

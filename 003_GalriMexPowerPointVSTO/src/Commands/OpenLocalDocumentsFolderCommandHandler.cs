@@ -37,7 +37,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             catch (Exception ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR, ex.Message));
+                    BridgeErrorCodes.UnexpectedError, ex.Message));
             }
         }
     }

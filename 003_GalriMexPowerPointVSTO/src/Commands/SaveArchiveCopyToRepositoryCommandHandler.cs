@@ -32,21 +32,21 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 if (string.IsNullOrEmpty(base64))
                 {
                     return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                        BridgeErrorCode.UNEXPECTED_ERROR,
+                        BridgeErrorCodes.UnexpectedError,
                         "Payload is missing \"base64\"."));
                 }
 
                 if (string.IsNullOrEmpty(recordId))
                 {
                     return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                        BridgeErrorCode.UNEXPECTED_ERROR,
+                        BridgeErrorCodes.UnexpectedError,
                         "Payload is missing \"recordId\"."));
                 }
 
                 if (string.IsNullOrEmpty(fileName))
                 {
                     return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                        BridgeErrorCode.UNEXPECTED_ERROR,
+                        BridgeErrorCodes.UnexpectedError,
                         "Payload is missing \"fileName\"."));
                 }
 
@@ -58,7 +58,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 catch (FormatException ex)
                 {
                     return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                        BridgeErrorCode.UNEXPECTED_ERROR,
+                        BridgeErrorCodes.UnexpectedError,
                         "Payload \"base64\" is not valid base64: " + ex.Message));
                 }
 
@@ -88,12 +88,12 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             catch (IOException ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.DOCUMENT_LOCKED, ex.Message));
+                    BridgeErrorCodes.DocumentLocked, ex.Message));
             }
             catch (Exception ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR, ex.Message));
+                    BridgeErrorCodes.UnexpectedError, ex.Message));
             }
         }
 

@@ -29,7 +29,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             if (string.IsNullOrEmpty(recordId))
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR,
+                    BridgeErrorCodes.UnexpectedError,
                     "Payload is missing \"recordId\"."));
             }
 
@@ -43,7 +43,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             catch (Exception ex)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
-                    BridgeErrorCode.UNEXPECTED_ERROR, ex.Message));
+                    BridgeErrorCodes.UnexpectedError, ex.Message));
             }
         }
     }

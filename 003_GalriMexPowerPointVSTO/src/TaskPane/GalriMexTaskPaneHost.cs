@@ -1029,17 +1029,6 @@ namespace GalriMex.PowerPoint.VSTO.TaskPane
 
     // ---- Save Nudge Dialog (3 buttons: Save to CyreZo, Create Template, Not now) ----
 
-    public enum SaveNudgeChoice
-    {
-        NotNow,
-        SaveToCyreZo,
-        CreateTemplate,
-        /// <summary>
-        /// This is set only by the link under the buttons, not by a button.
-        /// </summary>
-        DontAskAgain
-    }
-
     /// <summary>
     /// A modal-style prompt that records which option the user picked in Choice and then closes
     /// itself.

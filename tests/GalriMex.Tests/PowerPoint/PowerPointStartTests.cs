@@ -1,0 +1,54 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+using GalriMex.Tests.Shared;
+using Xunit;
+
+namespace GalriMex.Tests.PowerPoint
+{
+    public class PowerPointStartTests : SharedTestBase
+    {
+        [Fact]
+        public void StartedAddIn_OpensPaneFromRibbon_AndAnswersPingFromThePage()
+        {
+            using (var powerPoint = new HostSession("powerpoint"))
+            {
+                powerPoint.Command("ribbon OnOpenGalriMexClick");
+                Assert.Contains(powerPoint.Command("state"), l => l.StartsWith("pane CyreZo | visible=True | width=475 | url=") && l.Contains("route=archive"));
+
+                var reply = powerPoint.Page("{\"id\":\"1\",\"action\":\"PING\"}");
+
+                Assert.True((bool)reply["success"]);
+                Assert.True((bool)reply["data"]["pong"]);
+            }
+        }
+
+        [Fact]
+        public void SaveOfUnprofiledDeck_IsCancelledToLogin_AndSavesOnceStamped()
+        {
+            string path = Blank("powerpoint", "Deck.pptx");
+            using (var powerPoint = new HostSession("powerpoint"))
+            {
+                powerPoint.Command("open " + path);
+                powerPoint.Command("ribbon OnOpenGalriMexClick");
+
+                var cancelled = powerPoint.Command("save");
+                Assert.Contains("save cancelled", cancelled);
+                Assert.Contains(cancelled, l => l.StartsWith("navigate< ") && l.Contains("route=login&postLogin=save-pending"));
+
+                var stamped = powerPoint.Page("{\"id\":\"2\",\"action\":\"SET_DOCUMENT_PROPERTIES\",\"payload\":{\"properties\":{\"GalriMex_RecordId\":\"R-7\"}}}");
+                Assert.True((bool)stamped["success"]);
+                Assert.Contains("saved", powerPoint.Command("save"));
+            }
+
+            using (var zip = ZipFile.OpenRead(path))
+            using (var stream = zip.GetEntry("docProps/custom.xml").Open())
+            {
+                XNamespace custom = "http://schemas.openxmlformats.org/officeDocument/2006/custom-properties";
+                var property = XDocument.Load(stream).Root.Elements(custom + "property").Single(p => (string)p.Attribute("name") == "GalriMex_RecordId");
+                Assert.Equal("R-7", property.Value);
+            }
+        }
+    }
+}

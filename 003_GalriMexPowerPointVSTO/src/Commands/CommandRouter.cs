@@ -22,7 +22,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
     /// Sends bridge messages from the web panel to the handler registered under their action name,
     /// with the name matched ignoring case.
     /// </summary>
-    public class CommandRouter
+    public class CommandRouter : ICommandRouter
     {
         private readonly Dictionary<string, ICommandHandler> _handlers = new Dictionary<string, ICommandHandler>(StringComparer.OrdinalIgnoreCase);
 

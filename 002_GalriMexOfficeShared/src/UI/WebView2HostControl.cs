@@ -16,9 +16,9 @@ using GalriMex.Office.Shared.Models;
 using GalriMex.Office.Shared.Services;
 using GalriMex.Office.Shared.UI;
 using GalriMex.Office.Shared.Utilities;
-using GalriMex.PowerPoint.VSTO.Commands;
+using GalriMex.Office.Shared.Contracts;
 
-namespace GalriMex.PowerPoint.VSTO.TaskPane
+namespace GalriMex.Office.Shared.UI
 {
     public class WebView2HostControl : UserControl
     {
@@ -161,7 +161,7 @@ namespace GalriMex.PowerPoint.VSTO.TaskPane
         }
 
         private readonly AddInConfiguration _configuration;
-        private readonly CommandRouter _commandRouter;
+        private readonly ICommandRouter _commandRouter;
         private readonly string _initialUrl;
         private readonly string _userDataFolderName;
         private readonly bool _isDark;
@@ -178,13 +178,13 @@ namespace GalriMex.PowerPoint.VSTO.TaskPane
         private string _lastAttemptedUrl;
         private bool _isShowingServiceUnavailablePage = false;
 
-        public WebView2HostControl(AddInConfiguration configuration, CommandRouter commandRouter, string initialUrl = null, string userDataFolderName = "PowerPointVstoWebView2")
+        public WebView2HostControl(AddInConfiguration configuration, ICommandRouter commandRouter, string initialUrl = null, string webViewContextFolder = "PowerPointVstoWebView2")
         {
             _configuration = configuration;
             _commandRouter = commandRouter;
             _initialUrl = initialUrl ?? configuration.WebAppUrl;
             _lastAttemptedUrl = _initialUrl;
-            _userDataFolderName = userDataFolderName;
+            _userDataFolderName = webViewContextFolder;
 
             // The theme is read once. Colours do not follow a later theme change.
             _isDark = NativeThemeUtility.IsDarkThemeActive();

@@ -36,6 +36,7 @@ namespace OfficeHost
             switch ((name ?? string.Empty).ToLowerInvariant())
             {
                 case "word": return new WordHost();
+                case "excel": return new ExcelHost();
                 default: throw new ArgumentException("Usage: OfficeHost.exe excel|word|powerpoint");
             }
         }

@@ -15,7 +15,7 @@ namespace GalriMex.Excel.VSTO.Commands
     /// <summary>
     /// Maps a bridge command action to its handler and returns the response.
     /// </summary>
-    public class CommandRouter
+    public class CommandRouter : ICommandRouter
     {
         /// <summary>
         /// Action names match case-insensitively, and registering the same action twice keeps the
@@ -100,7 +100,7 @@ namespace GalriMex.Excel.VSTO.Commands
             router.Register(new RelocateToRepositoryCommandHandler(ExcelInteropService));
             router.Register(new SaveDraftAnswersCommandHandler(repository));
             router.Register(new GetDraftAnswersCommandHandler(repository));
-            router.Register(new ListLocalDocumentsCommandHandler(repository, ExcelInteropService));
+            router.Register(new ListLocalDocumentsCommandHandler(repository, ExcelInteropService.GetDocumentOpenStatus));
             router.Register(new OpenLocalDocumentsFolderCommandHandler(repository));
             router.Register(new SaveArchiveCopyToRepositoryCommandHandler(repository));
             router.Register(new GetLocalFileBytesCommandHandler(repository, addIn));

@@ -64,7 +64,7 @@ namespace GalriMex.Excel.VSTO.Commands
                 string name = System.IO.Path.GetFileName(path);
                 // Excel may still hold the file briefly after saving, so the read is retried; with
                 // these settings that is up to 10 attempts spaced 150 ms apart.
-                byte[] bytes = ExcelInteropService.ReadFileWithRetry(path, maxAttempts: 10, retryDelayMilliseconds: 150);
+                byte[] bytes = ExcelInteropService.ReadFileWithRetry(path, maxAttempts: 10, delayMs: 150);
 
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
                 {

@@ -83,7 +83,7 @@ namespace GalriMex.Excel.VSTO.Commands
                 {
                     // No open workbook: create a fresh blank one to insert the
                     // template into rather than failing the command outright.
-                    _ExcelInteropService.CreateNewBlankDocument(recordId: null, suggestedFileName: fileName);
+                    _ExcelInteropService.CreateNewBlankDocument(recordId: null, fileName: fileName);
                     preInfo = _ExcelInteropService.GetActiveDocumentInfo();
                     if (preInfo == null)
                     {

@@ -448,8 +448,8 @@ namespace GalriMex.Excel.VSTO.Integration
                 this._localFileService.WriteSidecar(
                     recordId: recordId,
                     fileName: Path.GetFileName(targetPath),
-                    templateId: null, templateName: null, formId: null, formName: null,
-                    createdAt: DateTime.UtcNow.ToString("o"));
+                    syncStatus: null, localRevision: null, lastSyncedRevision: null, lastSyncedRemoteVersion: null,
+                    lastSyncedAt: DateTime.UtcNow.ToString("o"));
 
                 // The original is deleted only when it is a different file from the target; an
                 // unsaved workbook has no original to delete.

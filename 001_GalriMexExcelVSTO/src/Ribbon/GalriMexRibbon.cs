@@ -1342,7 +1342,7 @@ namespace GalriMex.Excel.VSTO.Ribbon
 
                         switch (choice)
                         {
-                            case SaveAsChoice.ProfileInsteadOfSaving:
+                            case SaveAsChoice.UpdateToCyreZo:
                                 // Unprofiled workbooks go to the save-pending profiling route, and
                                 // profiled ones go to checkout. The in-progress flag is set only
                                 // when logged in. Logged-out users reach the same routes after
@@ -1363,7 +1363,7 @@ namespace GalriMex.Excel.VSTO.Ribbon
                                 }
                                 break;
 
-                            case SaveAsChoice.SaveACopy:
+                            case SaveAsChoice.SaveAsNewDocument:
                                 _addIn.TaskPaneHost.NavigateActivePaneToRoute(
                                     isLoggedIn ? "?route=save-copy" : "?route=login&postLogin=save-copy");
                                 break;
@@ -1373,13 +1373,13 @@ namespace GalriMex.Excel.VSTO.Ribbon
                                     isLoggedIn ? "?route=archive-template" : "?route=login&postLogin=archive-template");
                                 break;
 
-                            case SaveAsChoice.ExportPdf:
+                            case SaveAsChoice.SaveAsPdf:
                                 // Exports the workbook captured at click time, not whichever one
                                 // is active now.
                                 ExportDocumentAsPdf(wb);
                                 break;
 
-                            case SaveAsChoice.MakeNoChanges:
+                            case SaveAsChoice.Cancel:
                                 // Do nothing: dialog is dismissed and user can continue working safely.
                                 break;
                         }

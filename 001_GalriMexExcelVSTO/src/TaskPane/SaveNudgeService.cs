@@ -88,7 +88,7 @@ namespace GalriMex.Excel.VSTO.TaskPane
 
                         switch (choice)
                         {
-                            case SaveAsChoice.ManageAssignment:
+                            case SaveAsChoice.UpdateToCyreZo:
                                 // Unregistered workbooks are sent to registration, registered ones
                                 // to checkout.
                                 if (!isProfiled)
@@ -105,15 +105,15 @@ namespace GalriMex.Excel.VSTO.TaskPane
                                         isLoggedIn ? "?route=checkout" : "?route=login&postLogin=checkout");
                                 }
                                 break;
-                            case SaveAsChoice.SaveReportCopy:
+                            case SaveAsChoice.SaveAsNewDocument:
                                 _taskPaneHost.NavigateActivePaneToRoute(
                                     isLoggedIn ? "?route=save-copy" : "?route=login&postLogin=save-copy");
                                 break;
-                            case SaveAsChoice.ArchiveDraft:
+                            case SaveAsChoice.SaveAsTemplate:
                                 _taskPaneHost.NavigateActivePaneToRoute(
                                     isLoggedIn ? "?route=archive-template" : "?route=login&postLogin=archive-template");
                                 break;
-                            case SaveAsChoice.ExportAsPdf:
+                            case SaveAsChoice.SaveAsPdf:
                                 GalriMexRibbon.ExportDocumentAsPdf(document);
                                 break;
                             // Cancel — save is already cancelled, nothing more to do

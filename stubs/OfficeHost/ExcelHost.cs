@@ -12,6 +12,8 @@ namespace OfficeHost
 
         public override void Start() => AddIn = new GalriMex.Excel.VSTO.ThisAddIn(_application);
 
+        public override string RibbonId => "Microsoft.Excel.Workbook";
+
         public override void New() => _application.Workbooks.Add();
 
         public override void Open(string path) => _application.Workbooks.Open(path);

@@ -12,6 +12,8 @@ namespace OfficeHost
 
         public override void Start() => AddIn = new GalriMex.PowerPoint.VSTO.ThisAddIn(_application);
 
+        public override string RibbonId => "Microsoft.PowerPoint.Presentation";
+
         public override void New() => _application.Presentations.Add(MsoTriState.msoTrue);
 
         public override void Open(string path) => _application.Presentations.Open(path);

@@ -22,6 +22,8 @@ namespace OfficeHost
     {
         public AddInBase AddIn { get; protected set; }
         public abstract void Start();
+        /// <summary>The ribbon id Office passes to GetCustomUI.</summary>
+        public abstract string RibbonId { get; }
         public abstract void New();
         public abstract void Open(string path);
         /// <summary>False when an add-in cancelled the save.</summary>
@@ -117,7 +119,7 @@ namespace OfficeHost
             _ribbon = _app.AddIn.RequestRibbon();
             if (_ribbon != null)
             {
-                _ribbonXml = XDocument.Parse(_ribbon.GetCustomUI("Microsoft.Word.Document"));
+                _ribbonXml = XDocument.Parse(_ribbon.GetCustomUI(_app.RibbonId));
                 string onLoad = (string)_ribbonXml.Root.Attribute("onLoad");
                 if (onLoad != null) _ribbon.GetType().GetMethod(onLoad).Invoke(_ribbon, new object[] { this });
             }

@@ -11,6 +11,8 @@ namespace OfficeHost
 
         public override void Start() => AddIn = new GalriMex.Word.VSTO.ThisAddIn(_application);
 
+        public override string RibbonId => "Microsoft.Word.Document";
+
         public override void New() => _application.Documents.Add();
 
         public override void Open(string path) => _application.Documents.Open(path);

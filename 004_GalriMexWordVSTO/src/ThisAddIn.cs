@@ -1,6 +1,7 @@
 using System;
 using GalriMex.Office.Shared.Auth;
 using GalriMex.Office.Shared.Configuration;
+using GalriMex.Office.Shared.Logging;
 using GalriMex.Word.VSTO.Integration;
 using GalriMex.Word.VSTO.Ribbon;
 using GalriMex.Word.VSTO.TaskPane;
@@ -18,6 +19,7 @@ namespace GalriMex.Word.VSTO
     public class ThisAddIn : AddInBase
     {
         private SaveNudgeService _saveNudgeService;
+        private readonly FileLoggerTraceListener _logListener = new FileLoggerTraceListener();
 
         public ThisAddIn(Word.Application application)
         {
@@ -60,6 +62,8 @@ namespace GalriMex.Word.VSTO
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
+            // The add-in logs through Trace; this puts it in the log file EXPORT_LOGS reads.
+            System.Diagnostics.Trace.Listeners.Add(_logListener);
             IsLoggedIn = AuthSessionSharedService.LoadIsLoggedIn();
             HasProjectsManagerRole = IsLoggedIn && AuthSessionSharedService.LoadHasProjectsManagerRole();
             // The task pane host builds its router from the configuration, so it is loaded first.
@@ -90,6 +94,7 @@ namespace GalriMex.Word.VSTO
             Application.DocumentBeforeSave -= Application_DocumentBeforeSave;
             Application.DocumentBeforeClose -= Application_DocumentBeforeClose;
             TaskPaneHost?.Dispose();
+            System.Diagnostics.Trace.Listeners.Remove(_logListener);
         }
     }
 }

@@ -97,6 +97,7 @@ namespace GalriMex.Word.VSTO.Commands
             router.Register(new GetLocalFileBytesCommandHandler(localFileService, addIn));
             router.Register(new InsertTextAtSelectionCommandHandler(wordInterop));
             router.Register(new ExportLogsCommandHandler());
+            router.Register(new NotifyServerReachabilityCommandHandler());
 
             return router;
         }

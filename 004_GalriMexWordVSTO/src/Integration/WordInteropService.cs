@@ -521,7 +521,8 @@ namespace GalriMex.Word.VSTO.Integration
         /// <summary>
         /// Replaces every {{key}} placeholder in the active document with
         /// <paramref name="text"/>, regardless of cursor position.
-        /// Returns false when the placeholder isn't present anywhere in the document.
+        /// Returns false when no key is given or the placeholder isn't present anywhere in the
+        /// document; the text is then inserted at the selection.
         /// </summary>
         public bool ReplacePlaceholderOrInsertAtSelection(string placeholderKey, string text)
         {
@@ -573,6 +574,7 @@ namespace GalriMex.Word.VSTO.Integration
                     ref missing);
             }
 
+            if (!replaced) InsertTextAtSelection(textToInsert);
             return replaced;
         }
 

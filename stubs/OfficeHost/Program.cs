@@ -243,7 +243,7 @@ namespace OfficeHost
             else if (method.ReturnType != typeof(void)) Print("ribbon< " + result);
         }
 
-        /// <summary>The WebView2 of the visible pane, else of the visible wide window.</summary>
+        /// <summary>The WebView2 of the visible pane, else of the visible wide window, else of a hidden page.</summary>
         private WebView2 PageView()
         {
             foreach (CustomTaskPane pane in _app.AddIn.CustomTaskPanes)
@@ -252,6 +252,12 @@ namespace OfficeHost
                 if (view?.CoreWebView2 != null) return view;
             }
             foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.GetType().Name == "WideDocumentWindow"))
+            {
+                WebView2 view = FindView(form);
+                if (view?.CoreWebView2 != null) return view;
+            }
+            // Else a page the add-in keeps loaded out of sight (Word's session probe), e.g. with no document open.
+            foreach (Form form in Application.OpenForms.Cast<Form>())
             {
                 WebView2 view = FindView(form);
                 if (view?.CoreWebView2 != null) return view;
@@ -303,14 +309,14 @@ namespace OfficeHost
             }
         }
 
-        /// <summary>Answers the open modal dialog: "click TEXT" clicks a button or card by its text; "text VALUE" fills its first text box.</summary>
+        /// <summary>Answers the open modal dialog: "click TEXT" clicks a button or card by its text; "text VALUE" fills its focused (else first) text box.</summary>
         private void Dialog(string rest)
         {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible)
                 ?? throw new InvalidOperationException("No dialog is open.");
             if (rest.StartsWith("text "))
             {
-                Control box = All(dialog).First(c => c is TextBox || c is ComboBox);
+                Control box = All(dialog).Where(c => c is TextBox || c is ComboBox).OrderByDescending(c => c.Focused).First();
                 box.Text = rest.Substring(5);
                 return;
             }

@@ -57,12 +57,18 @@ namespace GalriMex.Word.VSTO.Commands
             try
             {
                 // Saving an open copy first makes the returned bytes include edits not yet
-                // written. A failing Save is reported as UNEXPECTED_ERROR. It is the add-in's own
-                // save, so the save nudge is suppressed as for the other add-in saves.
+                // written. A failing Save is reported as UNEXPECTED_ERROR.
                 var openDoc = FindOpenDocument(path);
+                // The add-in's own save passes the save check, as its other saves do.
                 WordInteropService.SuppressSaveNudge = true;
-                try { openDoc?.Save(); }
-                finally { WordInteropService.SuppressSaveNudge = false; }
+                try
+                {
+                    openDoc?.Save();
+                }
+                finally
+                {
+                    WordInteropService.SuppressSaveNudge = false;
+                }
 
                 var fileName = Path.GetFileName(path);
                 // Reading goes through the retry helper because Word may still hold the file just

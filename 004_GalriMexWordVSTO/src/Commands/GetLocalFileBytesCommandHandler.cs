@@ -59,7 +59,16 @@ namespace GalriMex.Word.VSTO.Commands
                 // Saving an open copy first makes the returned bytes include edits not yet
                 // written. A failing Save is reported as UNEXPECTED_ERROR.
                 var openDoc = FindOpenDocument(path);
-                openDoc?.Save();
+                // The add-in's own save passes the save check, as its other saves do.
+                WordInteropService.SuppressSaveNudge = true;
+                try
+                {
+                    openDoc?.Save();
+                }
+                finally
+                {
+                    WordInteropService.SuppressSaveNudge = false;
+                }
 
                 var fileName = Path.GetFileName(path);
                 // Reading goes through the retry helper because Word may still hold the file just

@@ -1,6 +1,7 @@
 using System;
 using GalriMex.Office.Shared.Auth;
 using GalriMex.Office.Shared.Configuration;
+using GalriMex.Office.Shared.Logging;
 using GalriMex.PowerPoint.VSTO.Integration;
 using GalriMex.PowerPoint.VSTO.Ribbon;
 using GalriMex.PowerPoint.VSTO.TaskPane;
@@ -18,6 +19,7 @@ namespace GalriMex.PowerPoint.VSTO
     public class ThisAddIn : AddInBase
     {
         private SaveNudgeService _saveNudgeService;
+        private readonly FileLoggerTraceListener _traceListener = new FileLoggerTraceListener();
 
         public ThisAddIn(PowerPoint.Application application)
         {
@@ -60,6 +62,7 @@ namespace GalriMex.PowerPoint.VSTO
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
+            System.Diagnostics.Trace.Listeners.Add(_traceListener);
             IsLoggedIn = AuthSessionSharedService.LoadIsLoggedIn();
             HasProjectsManagerRole = IsLoggedIn && AuthSessionSharedService.LoadHasProjectsManagerRole();
             // The task pane host builds its router from the configuration, so it is loaded first.
@@ -91,6 +94,7 @@ namespace GalriMex.PowerPoint.VSTO
             Application.PresentationBeforeSave -= Application_PresentationBeforeSave;
             Application.PresentationClose -= Application_PresentationClose;
             TaskPaneHost?.Dispose();
+            System.Diagnostics.Trace.Listeners.Remove(_traceListener);
         }
     }
 }

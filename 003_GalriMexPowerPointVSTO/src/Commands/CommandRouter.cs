@@ -101,6 +101,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             router.Register(new ExecutePresentationSchemaCommandHandler(addIn));
 
             router.Register(new ExportLogsCommandHandler());
+            router.Register(new NotifyServerReachabilityCommandHandler());
 
             return router;
         }

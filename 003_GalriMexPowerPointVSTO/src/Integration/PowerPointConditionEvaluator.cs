@@ -7,54 +7,30 @@ namespace GalriMex.PowerPoint.VSTO.Integration
 {
     /// <summary>
     /// Evaluates a schema condition (ConditionDefinition: Field, Operator, Value) against the answer
-    /// given for its field. Operators are matched ignoring case, '_', '-' and spaces; values are
-    /// compared as numbers when both read as numbers, otherwise as text ignoring case. A missing
-    /// answer is null, which equals only a null or empty value. An unknown operator keeps the slides.
+    /// given for its field. Operators: equals, notEquals, greaterThan, lessThan, contains, isEmpty,
+    /// isNotEmpty. Values are compared as numbers when both read as numbers, otherwise as text
+    /// ignoring case. A missing answer is null, which equals only a null or empty value. An unknown
+    /// operator keeps the slides.
     /// </summary>
     public static class PowerPointConditionEvaluator
     {
         public static bool EvaluateCondition(string conditionOperator, object fieldValue, object value)
         {
-            switch ((conditionOperator ?? string.Empty).Replace("_", "").Replace("-", "").Replace(" ", "").ToLowerInvariant())
+            switch (conditionOperator)
             {
-                case "":
-                case "=":
-                case "==":
-                case "eq":
                 case "equals":
                     return Compare(fieldValue, value) == 0;
-                case "!=":
-                case "<>":
-                case "ne":
-                case "neq":
-                case "notequals":
+                case "notEquals":
                     return Compare(fieldValue, value) != 0;
-                case ">":
-                case "gt":
-                case "greaterthan":
+                case "greaterThan":
                     return !IsEmpty(fieldValue) && Compare(fieldValue, value) > 0;
-                case ">=":
-                case "gte":
-                case "greaterthanorequal":
-                    return !IsEmpty(fieldValue) && Compare(fieldValue, value) >= 0;
-                case "<":
-                case "lt":
-                case "lessthan":
+                case "lessThan":
                     return !IsEmpty(fieldValue) && Compare(fieldValue, value) < 0;
-                case "<=":
-                case "lte":
-                case "lessthanorequal":
-                    return !IsEmpty(fieldValue) && Compare(fieldValue, value) <= 0;
                 case "contains":
                     return Contains(fieldValue, value);
-                case "notcontains":
-                    return !Contains(fieldValue, value);
-                case "isempty":
-                case "empty":
+                case "isEmpty":
                     return IsEmpty(fieldValue);
-                case "isnotempty":
-                case "notempty":
-                case "exists":
+                case "isNotEmpty":
                     return !IsEmpty(fieldValue);
                 default:
                     System.Diagnostics.Trace.WriteLine("[GalriMex PowerPoint] Unknown condition operator, slides kept: " + conditionOperator);

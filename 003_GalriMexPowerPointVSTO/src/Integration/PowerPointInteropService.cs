@@ -613,7 +613,7 @@ namespace GalriMex.PowerPoint.VSTO.Integration
                     found.Text = value;
                     replaced = true;
                     // Continue searching after the replacement.
-                    found = textRange.Find(marker, found.Start + value.Length);
+                    found = textRange.Find(marker, found.Start + value.Length - 1);
                 }
             }
             catch (Exception ex)

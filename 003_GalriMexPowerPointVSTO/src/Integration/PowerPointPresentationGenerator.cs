@@ -4,6 +4,7 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using GalriMex.Office.Shared.Models;
 using GalriMex.Office.Shared.Utilities;
+using Newtonsoft.Json.Linq;
 using Shape = Microsoft.Office.Interop.PowerPoint.Shape;
 
 namespace GalriMex.PowerPoint.VSTO.Integration
@@ -54,7 +55,7 @@ namespace GalriMex.PowerPoint.VSTO.Integration
                 {
                     // Only scalar answers count as flat placeholders; lists and nested
                     // dictionaries are left to repeaters and table targets.
-                    if (kvp.Value is string || kvp.Value is int || kvp.Value is double || kvp.Value is decimal || kvp.Value is bool)
+                    if (kvp.Value is string || kvp.Value is int || kvp.Value is long || kvp.Value is double || kvp.Value is decimal || kvp.Value is bool)
                     {
                         // The null-conditional on the service makes this test false when the
                         // service is absent, so nothing is counted.
@@ -116,8 +117,8 @@ namespace GalriMex.PowerPoint.VSTO.Integration
 
         /// <summary>
         /// For each repeater, clones the first tagged template slide once per row, fills its
-        /// {{key}} markers, then removes the template. Rows that are not string-keyed dictionaries
-        /// produce no slide.
+        /// {{key}} markers, then removes the template. Rows that are not JSON objects produce no
+        /// slide.
         /// </summary>
         private void ProcessSlideRepeaters(List<RepeaterDefinition> repeaters, Dictionary<string, object> data, PowerPointInsertResult result)
         {
@@ -154,7 +155,7 @@ namespace GalriMex.PowerPoint.VSTO.Integration
                         int insertIndex = templateIndex;
                         foreach (var item in enumerable)
                         {
-                            if (item is Dictionary<string, object> itemData)
+                            if (item is JObject itemData)
                             {
                                 var duplicatedSlide = templateSlide.Duplicate()[1];
                                 
@@ -221,9 +222,13 @@ namespace GalriMex.PowerPoint.VSTO.Integration
                         case TargetType.RichTextPlaceholder:
                             if (resolvedTarget.Shape.HasTextFrame == Microsoft.Office.Core.MsoTriState.msoTrue)
                             {
-                                // Replaces the whole text of the shape, so any formatting runs
-                                // inside it are lost.
-                                resolvedTarget.Shape.TextFrame.TextRange.Text = val.ToString();
+                                // A shape found by its {{FieldName}} marker has only the marker
+                                // replaced. A shape found by name or tag has its whole text
+                                // replaced, so any formatting runs inside it are lost.
+                                if (resolvedTarget.MatchReason == "TextPlaceholder")
+                                    ReplaceTextInShape(resolvedTarget.Shape, "{{" + target.FieldName + "}}", val.ToString());
+                                else
+                                    resolvedTarget.Shape.TextFrame.TextRange.Text = val.ToString();
                                 result.AffectedTargets.Add(target.FieldName);
                                 result.ReplacementCount++;
                             }
@@ -236,11 +241,11 @@ namespace GalriMex.PowerPoint.VSTO.Integration
                             }
                             break;
                         case TargetType.Table:
-                            // Table data must be exactly a List of string-keyed dictionaries; any
-                            // other shape of value is ignored without being recorded as skipped.
-                            if (val is List<Dictionary<string, object>> rows)
+                            // Table data must be a JSON array of row objects; any other shape of
+                            // value is ignored without being recorded as skipped.
+                            if (val is JArray rows)
                             {
-                                if (PowerPointTableAutomationService.PopulateTable(resolvedTarget.Shape, rows, null, null))
+                                if (PowerPointTableAutomationService.PopulateTable(resolvedTarget.Shape, rows.ToObject<List<Dictionary<string, object>>>(), null, null))
                                 {
                                     result.AffectedTargets.Add(target.FieldName);
                                     result.ReplacementCount++;

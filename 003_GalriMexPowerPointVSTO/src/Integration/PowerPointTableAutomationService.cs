@@ -13,6 +13,8 @@ public class PowerPointTableAutomationService
     {
         // A null or empty row list returns false without touching the table.
         if (tableShape == null || tableShape.HasTable != MsoTriState.msoTrue || rows == null || rows.Count == 0) return false;
+        // Without column keys, the columns take the first row's keys in order.
+        columnKeys = columnKeys ?? new List<string>(rows[0].Keys);
 
         try
         {

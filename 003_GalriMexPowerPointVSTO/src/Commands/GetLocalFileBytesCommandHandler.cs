@@ -65,8 +65,11 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 // come from a fresh copy rather than the path on disk.
                 if (presentation != null)
                 {
-                    // Save first so the stored file also matches what is returned.
-                    presentation.Save();
+                    // Save first so the stored file also matches what is returned; the add-in's own
+                    // save passes the save check.
+                    PowerPointInteropService.SuppressSaveNudge = true;
+                    try { presentation.Save(); }
+                    finally { PowerPointInteropService.SuppressSaveNudge = false; }
 
                     // A new GUID per request keeps concurrent requests from sharing or overwriting
                     // one temporary file.

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GalriMex.Tests.PowerPoint
 {
-    public class PowerPointStartTests : SharedTestBase
+    public class PowerPointStartTests : PowerPointTestBase
     {
         [Fact]
         public void StartedAddIn_OpensPaneFromRibbon_AndAnswersPingFromThePage()
@@ -33,9 +33,10 @@ namespace GalriMex.Tests.PowerPoint
                 powerPoint.Command("open " + path);
                 powerPoint.Command("ribbon OnOpenGalriMexClick");
 
+                // With no network up the save check lets every save through.
                 var cancelled = powerPoint.Command("save");
-                Assert.Contains("save cancelled", cancelled);
-                Assert.Contains(cancelled, l => l.StartsWith("navigate< ") && l.Contains("route=login&postLogin=save-pending"));
+                Assert.Contains(Online ? "save cancelled" : "saved", cancelled);
+                Assert.Equal(Online, cancelled.Any(l => l.StartsWith("navigate< ") && l.Contains("route=login&postLogin=save-pending")));
 
                 var stamped = powerPoint.Page("{\"id\":\"2\",\"action\":\"SET_DOCUMENT_PROPERTIES\",\"payload\":{\"properties\":{\"GalriMex_RecordId\":\"R-7\"}}}");
                 Assert.True((bool)stamped["success"]);

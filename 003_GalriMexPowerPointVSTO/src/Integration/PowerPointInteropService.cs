@@ -511,8 +511,9 @@ namespace GalriMex.PowerPoint.VSTO.Integration
         /// table-cell text of the active presentation with `text`, leaving all other text untouched.
         /// </summary>
         /// <returns>True when the marker was found and replaced. Otherwise the text is written at
-        /// the selection (InsertTextAtSelection) and false is returned.</returns>
-        public bool ReplacePlaceholderOrInsertAtSelection(string placeholder, string text)
+        /// the selection (InsertTextAtSelection), unless insertAtSelection is false, and false is
+        /// returned.</returns>
+        public bool ReplacePlaceholderOrInsertAtSelection(string placeholder, string text, bool insertAtSelection = true)
         {
             var value = text ?? string.Empty;
             if (string.IsNullOrEmpty(placeholder))
@@ -550,7 +551,7 @@ namespace GalriMex.PowerPoint.VSTO.Integration
                 System.Diagnostics.Trace.WriteLine("[GalriMex PowerPoint] ReplacePlaceholderOrInsertAtSelection search failed: " + ex);
             }
 
-            if (!replaced)
+            if (!replaced && insertAtSelection)
             {
                 InsertTextAtSelection(value);
             }

@@ -59,7 +59,7 @@ namespace GalriMex.PowerPoint.VSTO.Integration
                     {
                         // The null-conditional on the service makes this test false when the
                         // service is absent, so nothing is counted.
-                        if (_interopService?.ReplacePlaceholderOrInsertAtSelection(kvp.Key, kvp.Value?.ToString()) == true)
+                        if (_interopService?.ReplacePlaceholderOrInsertAtSelection(kvp.Key, kvp.Value?.ToString(), insertAtSelection: false) == true)
                         {
                             // Records the key as it appears in the slide text, for example key
                             // "Name" is recorded as "{{Name}}".

@@ -25,6 +25,7 @@ namespace GalriMex.Tests.PowerPoint
             {
                 powerPoint.Command("open " + path);
                 powerPoint.Command("ribbon OnOpenGalriMexClick");
+                powerPoint.Command("type (note)");
                 var reply = Send(powerPoint, "EXECUTE_PRESENTATION_SCHEMA", "{'schema':{"
                     + "'targets':[{'fieldName':'Client','targetType':'TextPlaceholder','target':'ClientBox'},{'fieldName':'Manager','targetType':'TextPlaceholder'},"
                     + "{'fieldName':'Total','targetType':'RichTextPlaceholder'},{'fieldName':'Lines','targetType':'Table','target':'Lines'},"
@@ -42,7 +43,7 @@ namespace GalriMex.Tests.PowerPoint
 
             Assert.Equal(new[]
             {
-                "Intro: Title=Proposal for Acme; ClientBox=Acme; Box 3=Dana; Codes=XX",
+                "Intro: Title=Proposal for Acme(note); ClientBox=Acme; Box 3=Dana; Codes=XX",
                 "Discount: Body=Discount: 5",
                 "ItemSlide: Item=Bolt costs 2",
                 "ItemSlide: Item=Nut costs 1.5",

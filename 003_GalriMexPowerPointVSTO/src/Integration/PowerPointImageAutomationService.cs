@@ -90,9 +90,9 @@ public class PowerPointImageAutomationService
         }
         finally
         {
-            // Only files under the temp directory are deleted, so a local source image given by
-            // the caller is never removed.
-            if (!string.IsNullOrEmpty(localFilePath) && localFilePath.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase))
+            // Only a downloaded file is deleted, so a local source image given by the caller is
+            // never removed.
+            if (!string.IsNullOrEmpty(localFilePath) && localFilePath != imagePathOrUrl)
             {
                 try { File.Delete(localFilePath); } catch { /* handled */ }
             }

@@ -38,6 +38,7 @@ namespace GalriMex.Tests.PowerPoint
                 Assert.Contains("saved", powerPoint.Command("save"));
 
                 Assert.Empty(reply["data"]["errors"]);
+                Assert.True(File.Exists(logo));
                 Assert.Equal(new[] { "Region", "Missing" }, reply["data"]["skippedTargets"].Select(t => (string)t));
             }
 

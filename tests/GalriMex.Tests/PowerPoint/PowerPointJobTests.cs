@@ -266,8 +266,8 @@ namespace GalriMex.Tests.PowerPoint
         }
 
         /// <summary>
-        /// With every presentation closed no pane is shown, so the router the panes use is asked
-        /// directly, as the page would ask it.
+        /// With no presentation open no pane is shown, so a router built as the panes' is
+        /// (CommandRouter.CreateDefault) is asked directly, with the message a page would send.
         /// </summary>
         [Theory]
         [InlineData("GET_ACTIVE_DOCUMENT", "NO_ACTIVE_DOCUMENT")]

@@ -1,9 +1,11 @@
 using System;
+using System.Diagnostics;
 using GalriMex.Excel.VSTO.Integration;
 using GalriMex.Excel.VSTO.Ribbon;
 using GalriMex.Excel.VSTO.TaskPane;
 using GalriMex.Office.Shared.Auth;
 using GalriMex.Office.Shared.Configuration;
+using GalriMex.Office.Shared.Logging;
 using Microsoft.Office.Core;
 using Microsoft.Office.Tools;
 
@@ -18,6 +20,7 @@ namespace GalriMex.Excel.VSTO
     public class ThisAddIn : AddInBase
     {
         private SaveNudgeService _saveNudgeService;
+        private readonly FileLoggerTraceListener _traceListener = new FileLoggerTraceListener();
 
         public ThisAddIn(Excel.Application application)
         {
@@ -62,6 +65,8 @@ namespace GalriMex.Excel.VSTO
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
+            // What the add-in traces goes to FileLogger's file, the one EXPORT_LOGS reads.
+            Trace.Listeners.Add(_traceListener);
             IsLoggedIn = AuthSessionSharedService.LoadIsLoggedIn();
             HasProjectsManagerRole = IsLoggedIn && AuthSessionSharedService.LoadHasProjectsManagerRole();
             // The task pane host builds its router from the configuration, so it is loaded first.
@@ -93,6 +98,7 @@ namespace GalriMex.Excel.VSTO
             Application.WorkbookBeforeSave -= Application_WorkbookBeforeSave;
             Application.WorkbookBeforeClose -= Application_WorkbookBeforeClose;
             TaskPaneHost?.Dispose();
+            Trace.Listeners.Remove(_traceListener);
         }
     }
 }

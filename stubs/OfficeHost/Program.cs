@@ -294,7 +294,9 @@ namespace OfficeHost
 
         private static string DescribeDialog(Form dialog)
         {
-            var texts = Clickable(dialog).Select(c => c.Text).Where(t => !string.IsNullOrWhiteSpace(t));
+            // Mono's MessageBox draws its text itself, so the text is read from its field.
+            string message = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog) as string;
+            var texts = new[] { message?.Replace('\n', ' ') }.Concat(Clickable(dialog).Select(c => c.Text)).Where(t => !string.IsNullOrWhiteSpace(t));
             return dialog.Text + " | " + string.Join(" | ", texts);
         }
 
@@ -312,9 +314,11 @@ namespace OfficeHost
         {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible)
                 ?? throw new InvalidOperationException("No dialog is open.");
+            if (rest.Length == 0) return; // "dialog" alone: the open one is printed after the command
             if (rest.StartsWith("text "))
             {
-                Control box = All(dialog).First(c => c is TextBox || c is ComboBox);
+                // The first box one can type in (Mono's file dialogs put a folder list before it).
+                Control box = All(dialog).First(c => c is TextBox || c is ComboBox combo && combo.DropDownStyle != ComboBoxStyle.DropDownList);
                 box.Text = rest.Substring(5);
                 return;
             }

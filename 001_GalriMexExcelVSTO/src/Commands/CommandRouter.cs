@@ -106,6 +106,7 @@ namespace GalriMex.Excel.VSTO.Commands
             router.Register(new GetLocalFileBytesCommandHandler(repository, addIn));
             router.Register(new InsertTextAtSelectionCommandHandler(ExcelInteropService));
             router.Register(new ExportLogsCommandHandler());
+            router.Register(new NotifyServerReachabilityCommandHandler());
             return router;
         }
     }

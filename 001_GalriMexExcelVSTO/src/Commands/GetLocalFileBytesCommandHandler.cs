@@ -59,7 +59,10 @@ namespace GalriMex.Excel.VSTO.Commands
             {
                 // Save the in-memory workbook to disk first.
                 Workbook workbook = FindOpenWorkbook(path);
-                ((_Workbook)workbook)?.Save();
+                // The add-in's own save passes the save check, as ExcelInteropService's saves do.
+                ExcelInteropService.SuppressSaveNudge = true;
+                try { ((_Workbook)workbook)?.Save(); }
+                finally { ExcelInteropService.SuppressSaveNudge = false; }
 
                 string name = System.IO.Path.GetFileName(path);
                 // Excel may still hold the file briefly after saving, so the read is retried; with

@@ -304,7 +304,9 @@ namespace GalriMex.Excel.VSTO.Integration
 
         public void WriteProperties(IDictionary<string, string> properties)
         {
-            WriteProperties(ActiveWorkbookOrNull(), properties);
+            // With no active workbook there is nothing to stamp: the caller is told, as
+            // SET_DOCUMENT_PROPERTIES expects (NO_ACTIVE_DOCUMENT).
+            WriteProperties(ActiveWorkbookOrNull() ?? throw new InvalidOperationException("No active document to stamp properties on."), properties);
         }
 
         public void WriteProperties(Workbook workbook, IDictionary<string, string> properties)

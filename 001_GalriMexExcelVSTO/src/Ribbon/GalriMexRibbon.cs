@@ -1407,16 +1407,22 @@ namespace GalriMex.Excel.VSTO.Ribbon
 
         public void OnBackstageSaveClick(IRibbonControl control)
         {
-            // cancelDefault has no effect for a Backstage button.
-            bool unused = false;
-            OnInterceptFileSave(control, ref unused);
+            // A Backstage button has no native command behind it, so where the intercept lets the
+            // native Save run, it is run here: Save, or Save As for a workbook never saved.
+            bool cancelDefault = false;
+            OnInterceptFileSave(control, ref cancelDefault);
+            var wb = _addIn.Application.ActiveWorkbook;
+            if (!cancelDefault && wb != null) SafeInvoke(() => { if (wb.Path.Length > 0) wb.Save(); else ShowNativeSaveAs(); });
         }
 
         public void OnBackstageSaveAsClick(IRibbonControl control)
         {
-            bool unused = false;
-            OnInterceptFileSaveAs(control, ref unused);
+            bool cancelDefault = false;
+            OnInterceptFileSaveAs(control, ref cancelDefault);
+            if (!cancelDefault && _addIn.Application.ActiveWorkbook != null) SafeInvoke(ShowNativeSaveAs);
         }
+
+        private void ShowNativeSaveAs() => _addIn.Application.Dialogs[Microsoft.Office.Interop.Excel.XlBuiltInDialog.xlDialogSaveAs].Show();
 
         /// <summary>
         /// Exports the active workbook to a PDF file using a standard Windows save dialog.

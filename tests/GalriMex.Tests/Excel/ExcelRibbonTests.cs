@@ -164,7 +164,7 @@ namespace GalriMex.Tests.Excel
         }
 
         [Fact]
-        public void BackstageSaveAndSaveAs_RunTheIntercepts_SignedOutThroughLogin()
+        public void BackstageSaveAndSaveAs_RunTheIntercepts_AndSaveWhatTheyLetThrough()
         {
             string path = Xlsx(Path.Combine(Repo, "Work.xlsx"), "S|A1=x");
             using (var excel = new HostSession("excel"))
@@ -176,6 +176,11 @@ namespace GalriMex.Tests.Excel
                 Assert.Contains(excel.Command("ribbon OnBackstageSaveAsClick"), l => l.StartsWith("dialog< Save As Options"));
                 excel.Command("dialog click Save as Template");
                 Assert.Contains("route=login&postLogin=archive-template&", Shown(excel));
+
+                Arrange(excel, "RecordId");
+                excel.Command("type edited");
+                excel.Command("ribbon OnBackstageSaveClick"); // let through: with no native command behind it, the add-in saves
+                Assert.Contains("saved=True", Document(excel, "Work.xlsx"));
             }
         }
 

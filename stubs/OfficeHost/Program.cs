@@ -300,7 +300,9 @@ namespace OfficeHost
 
         private static string DescribeDialog(Form dialog)
         {
-            var texts = Clickable(dialog).Select(c => c.Text).Where(t => !string.IsNullOrWhiteSpace(t));
+            // Mono's MessageBox draws its text itself, so the text is read from its field.
+            string message = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog) as string;
+            var texts = new[] { message?.Replace('\n', ' ') }.Concat(Clickable(dialog).Select(c => c.Text)).Where(t => !string.IsNullOrWhiteSpace(t));
             return dialog.Text + " | " + string.Join(" | ", texts);
         }
 
@@ -318,9 +320,12 @@ namespace OfficeHost
         {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible)
                 ?? throw new InvalidOperationException("No dialog is open.");
+            if (rest.Length == 0) return; // "dialog" alone: the open one is printed after the command
             if (rest.StartsWith("text "))
             {
-                Control box = All(dialog).Where(c => c is TextBox || c is ComboBox).OrderByDescending(c => c.Focused).First();
+                // The focused box, else the first one can type in (Mono's file dialogs put a folder list first).
+                Control box = All(dialog).Where(c => c is TextBox || c is ComboBox combo && combo.DropDownStyle != ComboBoxStyle.DropDownList)
+                    .OrderByDescending(c => c.Focused).First();
                 box.Text = rest.Substring(5);
                 return;
             }

@@ -43,7 +43,12 @@ namespace GalriMex.Tests
                 .FirstOrDefault(m => (string)m["id"] == id) ?? throw new InvalidOperationException("No answer to " + json);
         }
 
-        public void Dispose() => Host.Quit();
+        /// <summary>Closes a dialog a failed test left open, so it cannot hold the next test, then quits.</summary>
+        public void Dispose()
+        {
+            OnUi(() => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().Select(f => { f.Close(); return f; }).Count());
+            Host.Quit();
+        }
 
         private static Control StartUiThread()
         {

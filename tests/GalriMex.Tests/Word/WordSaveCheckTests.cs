@@ -71,7 +71,7 @@ namespace GalriMex.Tests.Word
 
                 Assert.Contains(word.Command("dialog click Save as PDF"), l => l.StartsWith("dialog< Save as PDF — Choose Folder"));
                 word.Command("dialog text " + pdf);
-                Assert.Contains("dialog< Save as PDF | OK", word.Command("dialog click Save"));
+                Assert.Contains("dialog< Save as PDF | PDF exported successfully to: " + pdf + " | OK", word.Command("dialog click Save"));
                 word.Command("dialog click OK");
 
                 var text = File.ReadAllText(pdf);

@@ -828,6 +828,11 @@ namespace GalriMex.Excel.VSTO.Ribbon
                     filePath,
                     expectedVersion);
 
+                // From here on IsLifecycleCompleted answers true for this record ID for the rest
+                // of the session, whatever the property write does. The stamp is written while
+                // this workbook is still the active one; after the close it would land on the next.
+                RememberCompleted(recordId);
+
                 // Close the workbook without prompting (already saved)
                 try
                 {
@@ -861,10 +866,6 @@ namespace GalriMex.Excel.VSTO.Ribbon
                     // reported, because the upload call has already returned.
                     Trace.WriteLine($"[GalriMex] Could not delete local copy after lifecycle completion: {ex}");
                 }
-
-                // From here on IsLifecycleCompleted answers true for this record ID for the rest
-                // of the session, whatever the property write does.
-                RememberCompleted(recordId);
 
                 MessageBox.Show(
                     "Lifecycle completed successfully.\n\n" + LifecycleCompletionConfirmationDialog.CompletedDetails(completed),

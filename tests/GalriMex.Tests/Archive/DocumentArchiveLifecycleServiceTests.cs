@@ -42,7 +42,7 @@ namespace GalriMex.Tests.Archive
 
         public void Dispose() => _server?.Dispose();
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

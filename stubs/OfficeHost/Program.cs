@@ -255,13 +255,9 @@ namespace OfficeHost
                 WebView2 view = pane.Visible ? FindView(pane.Control) : null;
                 if (view?.CoreWebView2 != null) return view;
             }
-            foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.GetType().Name == "WideDocumentWindow"))
-            {
-                WebView2 view = FindView(form);
-                if (view?.CoreWebView2 != null) return view;
-            }
-            // Else a page the add-in keeps loaded out of sight (Word's session probe), e.g. with no document open.
-            foreach (Form form in Application.OpenForms.Cast<Form>())
+            // Else the visible wide window, else a page the add-in keeps loaded out of sight (Word's
+            // session probe), e.g. with no document open.
+            foreach (Form form in Application.OpenForms.Cast<Form>().OrderByDescending(f => f.Visible && f.GetType().Name == "WideDocumentWindow"))
             {
                 WebView2 view = FindView(form);
                 if (view?.CoreWebView2 != null) return view;
@@ -294,9 +290,10 @@ namespace OfficeHost
 
         private Form OpenDialog()
         {
-            return (Form)_ui.Invoke((Func<Form>)(() =>
-                Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible)));
+            return (Form)_ui.Invoke((Func<Form>)ModalDialog);
         }
+
+        private static Form ModalDialog() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
 
         private static string DescribeDialog(Form dialog)
         {
@@ -318,8 +315,7 @@ namespace OfficeHost
         /// <summary>Answers the open modal dialog: "click TEXT" clicks a button or card by its text; "text VALUE" fills its focused (else first) text box.</summary>
         private void Dialog(string rest)
         {
-            Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible)
-                ?? throw new InvalidOperationException("No dialog is open.");
+            Form dialog = ModalDialog() ?? throw new InvalidOperationException("No dialog is open.");
             if (rest.Length == 0) return; // "dialog" alone: the open one is printed after the command
             if (rest.StartsWith("text "))
             {

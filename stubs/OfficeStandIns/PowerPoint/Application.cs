@@ -136,7 +136,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         public int HWND { get; }
         public Presentation Presentation { get; }
         public Selection Selection { get; }
-        public string Caption => Presentation.Name;
 
         public void Activate() => Presentation.Application.Presentations.Activate(Presentation);
     }

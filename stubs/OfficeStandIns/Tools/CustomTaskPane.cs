@@ -14,21 +14,11 @@ namespace Microsoft.Office.Tools
     {
         private readonly List<CustomTaskPane> _panes = new List<CustomTaskPane>();
 
-        public int Count => _panes.Count;
-
-        public CustomTaskPane this[int index] => _panes[index];
-
         public CustomTaskPane Add(UserControl control, string title, object window)
         {
             var pane = new CustomTaskPane(control, title, window);
             _panes.Add(pane);
             return pane;
-        }
-
-        public bool Remove(CustomTaskPane customTaskPane)
-        {
-            customTaskPane.Dispose();
-            return _panes.Remove(customTaskPane);
         }
 
         public IEnumerator<CustomTaskPane> GetEnumerator() => _panes.ToList().GetEnumerator();

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 
 namespace Microsoft.Web.WebView2.Core
 {
@@ -28,9 +27,6 @@ namespace Microsoft.Web.WebView2.Core
         public static event Action<CoreWebView2, string> Navigated;
 
         public string Source { get; private set; } = "about:blank";
-
-        /// <summary>The control that shows this page.</summary>
-        public Control Owner => _owner;
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
@@ -63,9 +59,6 @@ namespace Microsoft.Web.WebView2.Core
         public void Reload() => Navigate(Source);
 
         public void PostWebMessageAsJson(string webMessageAsJson) => MessagePostedToPage?.Invoke(this, webMessageAsJson);
-
-        public void PostWebMessageAsString(string webMessageAsString) =>
-            MessagePostedToPage?.Invoke(this, JsonConvert.ToString(webMessageAsString));
 
         /// <summary>No script engine: every script evaluates to null.</summary>
         public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null");

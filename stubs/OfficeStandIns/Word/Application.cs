@@ -10,7 +10,6 @@ namespace Microsoft.Office.Interop.Word
 {
     public delegate void ApplicationEvents4_DocumentBeforeSaveEventHandler(Document Doc, ref bool SaveAsUI, ref bool Cancel);
     public delegate void ApplicationEvents4_DocumentBeforeCloseEventHandler(Document Doc, ref bool Cancel);
-    public delegate void ApplicationEvents4_DocumentChangeEventHandler();
 
     public class Application
     {
@@ -22,13 +21,10 @@ namespace Microsoft.Office.Interop.Word
         }
 
         public string Version => "16.0";
-        public string Name => "Microsoft Word";
-        public bool Visible { get; set; } = true;
         public Documents Documents { get; }
 
         public event ApplicationEvents4_DocumentBeforeSaveEventHandler DocumentBeforeSave;
         public event ApplicationEvents4_DocumentBeforeCloseEventHandler DocumentBeforeClose;
-        public event ApplicationEvents4_DocumentChangeEventHandler DocumentChange;
 
         /// <summary>The document of the active window; throws when none is open, as Word does.</summary>
         public Document ActiveDocument => Documents.Active ?? throw new COMException("This command is not available because no document is open.");
@@ -53,8 +49,6 @@ namespace Microsoft.Office.Interop.Word
             DocumentBeforeClose?.Invoke(document, ref cancel);
             return !cancel;
         }
-
-        internal void RaiseDocumentChange() => DocumentChange?.Invoke();
     }
 
     public class Documents : IEnumerable
@@ -71,8 +65,6 @@ namespace Microsoft.Office.Interop.Word
         public int Count => _documents.Count;
 
         internal Document Active { get; private set; }
-
-        public Document this[object index] => index is int i ? _documents[i - 1] : _documents.First(d => d.Name == (string)index);
 
         public Document Add() => Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
 
@@ -115,19 +107,13 @@ namespace Microsoft.Office.Interop.Word
 
         internal void Activate(Document document)
         {
-            if (ReferenceEquals(Active, document)) return;
             Active = document;
-            _application.RaiseDocumentChange();
         }
 
         internal void Remove(Document document)
         {
             _documents.Remove(document);
-            if (ReferenceEquals(Active, document))
-            {
-                Active = _documents.LastOrDefault();
-                _application.RaiseDocumentChange();
-            }
+            if (ReferenceEquals(Active, document)) Active = _documents.LastOrDefault();
         }
     }
 
@@ -143,7 +129,6 @@ namespace Microsoft.Office.Interop.Word
         public int Hwnd { get; }
         public Document Document { get; }
         public Selection Selection { get; }
-        public string Caption => Document.Name;
 
         public void Activate() => Document.Activate();
     }
@@ -152,5 +137,4 @@ namespace Microsoft.Office.Interop.Word
     public enum WdFindWrap { wdFindStop = 0, wdFindContinue = 1, wdFindAsk = 2 }
     public enum WdReplace { wdReplaceNone = 0, wdReplaceOne = 1, wdReplaceAll = 2 }
     public enum WdExportFormat { wdExportFormatPDF = 17, wdExportFormatXPS = 18 }
-    public enum WdSaveFormat { wdFormatDocumentDefault = 16, wdFormatPDF = 17 }
 }

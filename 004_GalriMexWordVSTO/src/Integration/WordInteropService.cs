@@ -83,6 +83,8 @@ namespace GalriMex.Word.VSTO.Integration
             SuppressSaveNudge = true;
             try
             {
+                // Taken before SaveAs2, which rebinds the document to the temp file's name.
+                string originalName = doc.Name;
                 if (doc.Path.Length > 0 && IsLocalFilePath(doc.FullName))
                 {
                     if (doc.ReadOnly)
@@ -93,7 +95,7 @@ namespace GalriMex.Word.VSTO.Integration
                         // SaveAs2 rebinds the open document to the temp path, so the read-only
                         // original on disk is left untouched.
                         doc.SaveAs2(tempPath);
-                        return (ReadFileWithRetry(tempPath), doc.Name);
+                        return (ReadFileWithRetry(tempPath), originalName);
                     }
 
                     doc.Save();
@@ -104,8 +106,10 @@ namespace GalriMex.Word.VSTO.Integration
                 // document open at that path afterwards.
                 string path = Path.Combine(Path.GetTempPath(), $"galrimex-{Guid.NewGuid():N}.docx");
                 doc.SaveAs2(path);
-                // Fallback for when Word reports an empty name.
-                string name = !string.IsNullOrEmpty(doc.Name) ? doc.Name : "Untitled.docx";
+                // Fallback for when Word reports an empty name; an unsaved document's name
+                // ("Document1") has no extension and the temp copy is a .docx.
+                string name = string.IsNullOrEmpty(originalName) ? "Untitled.docx"
+                    : Path.HasExtension(originalName) ? originalName : originalName + ".docx";
                 return (ReadFileWithRetry(path), name);
             }
             finally

@@ -111,7 +111,7 @@ namespace GalriMex.Word.VSTO.Ribbon
             }
             catch (Exception ex)
             {
-                Trace.WriteLine($"[GalriMex Word] ExportDocumentAsPdf failed: {ex}");
+                Trace.WriteLine($"[GalriMex] ExportDocumentAsPdf failed: {ex}");
                 MessageBox.Show("Failed to export PDF: " + ex.Message, "Save as PDF Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -124,7 +124,7 @@ namespace GalriMex.Word.VSTO.Ribbon
             }
             catch (Exception ex)
             {
-                Trace.WriteLine($"[GalriMex Word] Failed to invalidate the ribbon: {ex}");
+                Trace.WriteLine($"[GalriMex] Failed to invalidate the ribbon: {ex}");
             }
         }
 

@@ -35,6 +35,7 @@ namespace GalriMex.Tests.Word
                 word.Command("new");
                 Assert.Null((string)Ok(Ask(word, "GET_ACTIVE_DOCUMENT"))["fullPath"]);
                 Fails(Ask(word, "GET_ACTIVE_DOCUMENT_PATH"), "DOCUMENT_NOT_SAVED");
+                Assert.Equal(Path.Combine(Repo, "Document1.docx"), (string)Ok(Ask(word, "IMPORT_TO_REPOSITORY", new { recordId = "R2" }))["path"]);
             }
         }
 

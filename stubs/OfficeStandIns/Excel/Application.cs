@@ -61,6 +61,8 @@ namespace Microsoft.Office.Interop.Excel
     {
         private readonly Application _application;
         private readonly List<Workbook> _workbooks = new List<Workbook>();
+        // The open workbooks in the order they were last activated, the most recent last, as Excel keeps its windows.
+        private readonly List<Workbook> _activationOrder = new List<Workbook>();
         private int _untitled;
 
         internal Workbooks(Application application)
@@ -104,15 +106,21 @@ namespace Microsoft.Office.Interop.Excel
         private void Track(Workbook workbook)
         {
             _workbooks.Add(workbook);
-            Active = workbook;
+            Activate(workbook);
         }
 
-        internal void Activate(Workbook workbook) => Active = workbook;
+        internal void Activate(Workbook workbook)
+        {
+            Active = workbook;
+            _activationOrder.Remove(workbook);
+            _activationOrder.Add(workbook);
+        }
 
         internal void Remove(Workbook workbook)
         {
             _workbooks.Remove(workbook);
-            if (ReferenceEquals(Active, workbook)) Active = _workbooks.LastOrDefault();
+            _activationOrder.Remove(workbook);
+            if (ReferenceEquals(Active, workbook)) Active = _activationOrder.LastOrDefault();
         }
     }
 

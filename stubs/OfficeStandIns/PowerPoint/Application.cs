@@ -203,8 +203,6 @@ namespace Microsoft.Office.Interop.PowerPoint
     /// <summary>A print range of ExportAsFixedFormat (the add-in passes none).</summary>
     public class PrintRange
     {
-        public int Start { get; set; }
-        public int End { get; set; }
     }
 
     public enum PpSaveAsFileType { ppSaveAsPresentation = 1, ppSaveAsDefault = 11, ppSaveAsOpenXMLPresentation = 24, ppSaveAsPDF = 32 }

@@ -134,9 +134,12 @@ namespace GalriMex.Tests.Excel
         {
             string template = Base64(Xlsx("Template.xlsx", "Cover|A1={{Project}}", "Data|A1=1"));
             string path = Xlsx("Report.xlsx", "Main|A1=x");
+            string other = Xlsx("Other.xlsx", "Main|A1=y");
             using (var excel = new HostSession("excel"))
             {
                 excel.Command("open " + path);
+                excel.Command("open " + other);
+                excel.Command("open " + path); // Report is active again; Other was opened last
                 excel.Command("ribbon OnOpenGalriMexClick");
 
                 var reply = Page(excel, "INSERT_TEMPLATE", new { base64 = template, fileName = "Template.xlsx", properties = new { GalriMex_TemplateId = "T-1" } });
@@ -145,7 +148,8 @@ namespace GalriMex.Tests.Excel
                 Assert.Equal(new[] { "Main", "Cover", "Data" }, HostSession.OnUi(() => Active(excel).Worksheets.Cast<Interop.Worksheet>().Select(s => s.Name).ToArray()));
                 Assert.Equal("{{Project}}", Cell(excel, 2, 1, 1));
                 Assert.Contains("\"GalriMex_TemplateId\":\"T-1\"", Document(excel, "Report.xlsx"));
-                Assert.Single(excel.Command("state"), l => l.StartsWith("document ")); // the template's own workbook is closed again
+                Assert.DoesNotContain("GalriMex_TemplateId", Document(excel, "Other.xlsx"));
+                Assert.Equal(2, excel.Command("state").Count(l => l.StartsWith("document "))); // the template's own workbook is closed again
             }
         }
 

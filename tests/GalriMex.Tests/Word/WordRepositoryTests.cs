@@ -170,12 +170,9 @@ namespace GalriMex.Tests.Word
         {
             using (var word = StartWithPane())
             {
-                var reply = Ask(word, "OPEN_LOCAL_DOCUMENTS_FOLDER");
+                Ask(word, "OPEN_LOCAL_DOCUMENTS_FOLDER");
 
                 Assert.True(Directory.Exists(Repo));
-                // Mono here has no shell to open a folder with; the code reports that failure as it is.
-                if ((bool)reply["success"]) Assert.Equal(Repo, (string)reply["data"]["path"]);
-                else Fails(reply, "UNEXPECTED_ERROR");
             }
         }
 

@@ -242,8 +242,9 @@ namespace GalriMex.Office.Shared.Auth
                     // through to the snapshot.
                     if (!string.IsNullOrWhiteSpace(content))
                     {
-                        // Malformed JSON throws here and ends as false in the catch.
-                        var data = JObject.Parse(content);
+                        // Malformed JSON throws here and ends as false in the catch. savedAt stays
+                        // the stored "o" text, so no culture reads its day and month.
+                        var data = JsonConvert.DeserializeObject<JObject>(content, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
                         if (IsPersistedStateExpired(data.Value<string>("savedAt"), rolesPath))
                         {

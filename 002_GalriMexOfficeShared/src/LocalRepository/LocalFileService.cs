@@ -153,8 +153,10 @@ namespace GalriMex.Office.Shared.LocalRepository
                     {
                         var fileName = Path.GetFileName(file);
                         // "~$" files are Office owner or lock files created while a document is
-                        // open. They must not be reported as the copy.
-                        if (fileName.StartsWith("~$")) continue;
+                        // open, and flat-layout sidecars are named after the record id. Neither
+                        // may be reported as the copy.
+                        if (fileName.StartsWith("~$") || fileName.EndsWith(SidecarFileSuffix, StringComparison.OrdinalIgnoreCase)
+                            || fileName.EndsWith(AnswersSidecarFileSuffix, StringComparison.OrdinalIgnoreCase)) continue;
 
                         bool matches = false;
                         if (!string.IsNullOrEmpty(recordId) &&

@@ -84,9 +84,6 @@ namespace GalriMex.Office.Shared.LocalRepository
                     {
                         customDoc = XDocument.Load(stream);
                     }
-                    // The old entry is removed after being read. CreateEntry would otherwise add a
-                    // second entry with the same name.
-                    customEntry.Delete();
                 }
                 else
                 {
@@ -98,6 +95,10 @@ namespace GalriMex.Office.Shared.LocalRepository
                 EnsureContentType(archive);
                 EnsurePackageRelationship(archive);
 
+                // The old entry is removed only now, once nothing above can throw and leave the
+                // package saved without it. CreateEntry would otherwise add a second entry with the
+                // same name.
+                customEntry?.Delete();
                 using (var stream = archive.CreateEntry("docProps/custom.xml", CompressionLevel.Optimal).Open())
                 {
                     customDoc.Save(stream);

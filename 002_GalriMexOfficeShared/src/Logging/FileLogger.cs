@@ -20,11 +20,12 @@ namespace GalriMex.Office.Shared.Logging
 
         /// <summary>
         /// Matches a secret-like key name, then ':' or '=', then an optional quote. The value runs
-        /// up to a quote, whitespace, comma or '}'. For example, "password=abc123" becomes
-        /// "password: [REDACTED]", with the key kept through $1.
+        /// up to a quote, whitespace, comma or '}', after an optional scheme word such as "Bearer "
+        /// or "token ". For example, "password=abc123" becomes "password: [REDACTED]", with the
+        /// key kept through $1, and "Authorization: token k:s" becomes "Authorization: [REDACTED]".
         /// </summary>
         private static readonly Regex TokenRegex = new Regex(
-            @"(auth[_\s\-]?token|api[_\s\-]?key|password|secret|authorization)\s*[:=]\s*[""']?([^""'\s,\}]+)",
+            @"(auth[_\s\-]?token|api[_\s\-]?key|password|secret|authorization)\s*[:=]\s*[""']?((?:(?:bearer|token|basic)\s+)?[^""'\s,\}]+)",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace GalriMex.Office.Shared.Services
             // The record may sit under "data", under "message", or in an array. The first array
             // element is taken.
             var token = SelectRecordToken(response["body"]) as JObject;
-            if (token == null)
+            if (token == null || !token.HasValues)
                 throw new InvalidOperationException("CyreZo did not return the Document Archive lifecycle state.");
 
             return new DocumentArchiveLifecycleState
@@ -174,7 +174,7 @@ namespace GalriMex.Office.Shared.Services
 
         /// <summary>
         /// Recursion stops at the first key holding an object or array, with "data" checked before
-        /// "message". An empty array yields null.
+        /// "message". An empty array, or a "data" or "message" holding null, yields null.
         /// </summary>
         private static JToken SelectRecordToken(JToken token)
         {
@@ -190,6 +190,8 @@ namespace GalriMex.Office.Shared.Services
                 var value = record[key];
                 if (value is JObject || value is JArray)
                     return SelectRecordToken(value);
+                if (value?.Type == JTokenType.Null)
+                    return null;
             }
             return record;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -28,7 +29,8 @@ namespace GalriMex.Office.Shared.UI
         /// </summary>
         private readonly TaskCompletionSource<bool> _readyTcs = new TaskCompletionSource<bool>();
         /// <summary>
-        /// Replaced on every navigation. A caller that read PageReady earlier keeps the older task.
+        /// Replaced by a navigation once it has completed. An unfinished one carries over to the
+        /// next navigation, so a caller that read PageReady earlier still gets an answer.
         /// </summary>
         private TaskCompletionSource<bool> _pageReadyTcs = new TaskCompletionSource<bool>();
         public Task<bool> Ready => _readyTcs.Task;
@@ -58,19 +60,20 @@ namespace GalriMex.Office.Shared.UI
             {
                 if (existing.IsFaulted || existing.IsCanceled)
                 {
-                    _environmentCache.TryRemove(userDataFolder, out _);
+                    ((ICollection<KeyValuePair<string, Task<CoreWebView2Environment>>>)_environmentCache).Remove(new KeyValuePair<string, Task<CoreWebView2Environment>>(userDataFolder, existing));
                 }
                 else
                 {
-                    // A cached task that faults while being awaited is also evicted, and execution
-                    // falls through to create a fresh one.
+                    // A cached task that faults while being awaited is also evicted (that task
+                    // only, never a newer entry another waiter already added), and execution
+                    // falls through to create or share a fresh one.
                     try
                     {
                         return await existing;
                     }
                     catch
                     {
-                        _environmentCache.TryRemove(userDataFolder, out _);
+                        ((ICollection<KeyValuePair<string, Task<CoreWebView2Environment>>>)_environmentCache).Remove(new KeyValuePair<string, Task<CoreWebView2Environment>>(userDataFolder, existing));
                     }
                 }
             }
@@ -166,7 +169,7 @@ namespace GalriMex.Office.Shared.UI
         private readonly string _userDataFolderName;
         private readonly bool _isDark;
 
-        private readonly WebView2 _webView;
+        private WebView2 _webView;
         private readonly Panel _errorPanel;
         private readonly Label _errorTitle;
         private readonly Label _errorLabel;
@@ -177,6 +180,7 @@ namespace GalriMex.Office.Shared.UI
         private readonly CircularLoaderControl _loadingSpinner;
         private string _lastAttemptedUrl;
         private bool _isShowingServiceUnavailablePage = false;
+        private ulong _navigationId;
 
         public WebView2HostControl(AddInConfiguration configuration, ICommandRouter commandRouter, string initialUrl = null, string webViewContextFolder = "PowerPointVstoWebView2")
         {
@@ -357,7 +361,7 @@ namespace GalriMex.Office.Shared.UI
                 ShowLoading("Loading CyreZo...");
                 if (!string.IsNullOrEmpty(urlToLoad) && _webView.CoreWebView2 != null)
                 {
-                    _pageReadyTcs = new TaskCompletionSource<bool>();
+                    if (_pageReadyTcs.Task.IsCompleted) _pageReadyTcs = new TaskCompletionSource<bool>();
                     _webView.CoreWebView2.Navigate(urlToLoad);
                 }
 
@@ -572,8 +576,9 @@ namespace GalriMex.Office.Shared.UI
 
         /// <summary>
         /// The target is recorded before marshalling, so it is current even when called from a
-        /// worker thread. A null or empty url keeps the previous target. Before initialization this
-        /// only shows the loading overlay.
+        /// worker thread. A null or empty url keeps the previous target. Without a browser this only
+        /// records the target: before initialization the loading overlay is already up, and after
+        /// a failed one the error panel with Retry Connection stays.
         /// </summary>
         public void Navigate(string url)
         {
@@ -595,13 +600,13 @@ namespace GalriMex.Office.Shared.UI
 
             try
             {
-                ShowLoading("Loading CyreZo...");
                 if (_webView?.CoreWebView2 == null)
                     return;
-                // A new task is created before navigating so that PageReady reflects this
+                ShowLoading("Loading CyreZo...");
+                // A completed task is replaced before navigating so that PageReady reflects this
                 // navigation.
-                _pageReadyTcs = new TaskCompletionSource<bool>();
-                _webView.CoreWebView2.Navigate(url);
+                if (_pageReadyTcs.Task.IsCompleted) _pageReadyTcs = new TaskCompletionSource<bool>();
+                _webView.CoreWebView2.Navigate(string.IsNullOrEmpty(url) ? _lastAttemptedUrl : url);
             }
             catch (Exception ex)
             {
@@ -673,6 +678,7 @@ namespace GalriMex.Office.Shared.UI
 
         private void OnNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
+            _navigationId = e.NavigationId;
             // Returning early for data: and about:blank keeps _isShowingServiceUnavailablePage set
             // for those navigations. Every other navigation clears the flag and then has its
             // origin checked.
@@ -693,10 +699,12 @@ namespace GalriMex.Office.Shared.UI
         /// <summary>
         /// A cancelled navigation takes the success path, which covers external links cancelled in
         /// OnNavigationStarting. It hides the overlay and completes PageReady with false, because
-        /// IsSuccess is false.
+        /// IsSuccess is false. An earlier navigation cancelled by a newer one is ignored.
         /// </summary>
         private void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled && e.NavigationId != _navigationId)
+                return;
             if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
             {
                 // A failure of the fallback page is not answered with the fallback page again,
@@ -756,6 +764,17 @@ namespace GalriMex.Office.Shared.UI
                 return;
             }
 
+            if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited)
+            {
+                // The exited browser and its environment cannot be used again, so Retry Connection
+                // initializes a fresh control in a fresh environment.
+                _environmentCache.TryRemove(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalriMex", _userDataFolderName), out _);
+                Controls.Remove(_webView);
+                _webView.Dispose();
+                _webView = new WebView2 { Dock = DockStyle.Fill, Visible = false, DefaultBackgroundColor = BackColor };
+                Controls.Add(_webView);
+                _webView.SendToBack();
+            }
             ShowError("CyreZo embedded browser process exited. Click Retry Connection or restart PowerPoint.");
         }
 
@@ -856,6 +875,13 @@ namespace GalriMex.Office.Shared.UI
         /// </summary>
         private async Task RetryConnectionAsync()
         {
+            // Without a browser (initialization failed, or its process exited) there is nothing to
+            // navigate: initialization runs again and loads the last target itself.
+            if (_webView.CoreWebView2 == null)
+            {
+                await InitializeAsync();
+                return;
+            }
             ShowLoading("Connecting to CyreZo...");
             string targetUrl = _lastAttemptedUrl ?? _initialUrl ?? _configuration.WebAppUrl;
             try

@@ -14,6 +14,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly Control _owner;
         private readonly List<string> _documentScripts = new List<string>();
+        private ulong _lastNavigationId;
 
         internal CoreWebView2(Control owner)
         {
@@ -37,23 +38,23 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
-            var starting = new CoreWebView2NavigationStartingEventArgs(uri);
+            var starting = new CoreWebView2NavigationStartingEventArgs(uri, ++_lastNavigationId);
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel)
             {
-                Complete(false, CoreWebView2WebErrorStatus.OperationCanceled);
+                Complete(starting.NavigationId, false, CoreWebView2WebErrorStatus.OperationCanceled);
                 return;
             }
             Source = uri;
             Navigated?.Invoke(this, uri);
-            Complete(true, CoreWebView2WebErrorStatus.Unknown);
+            Complete(starting.NavigationId, true, CoreWebView2WebErrorStatus.Unknown);
         }
 
         public void NavigateToString(string htmlContent)
         {
             Source = "about:blank";
             Navigated?.Invoke(this, Source);
-            Complete(true, CoreWebView2WebErrorStatus.Unknown);
+            Complete(++_lastNavigationId, true, CoreWebView2WebErrorStatus.Unknown);
         }
 
         public void Reload() => Navigate(Source);
@@ -80,9 +81,9 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>The completion comes after the call returns, as the browser's does.</summary>
-        private void Complete(bool isSuccess, CoreWebView2WebErrorStatus status)
+        private void Complete(ulong navigationId, bool isSuccess, CoreWebView2WebErrorStatus status)
         {
-            var completed = new CoreWebView2NavigationCompletedEventArgs(isSuccess, status);
+            var completed = new CoreWebView2NavigationCompletedEventArgs(navigationId, isSuccess, status);
             if (_owner.IsHandleCreated)
                 _owner.BeginInvoke((Action)(() => NavigationCompleted?.Invoke(this, completed)));
             else

@@ -21,18 +21,21 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri) { Uri = uri; }
+        internal CoreWebView2NavigationStartingEventArgs(string uri, ulong navigationId) { Uri = uri; NavigationId = navigationId; }
         public string Uri { get; }
+        public ulong NavigationId { get; }
         public bool Cancel { get; set; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus status)
+        internal CoreWebView2NavigationCompletedEventArgs(ulong navigationId, bool isSuccess, CoreWebView2WebErrorStatus status)
         {
+            NavigationId = navigationId;
             IsSuccess = isSuccess;
             WebErrorStatus = status;
         }
+        public ulong NavigationId { get; }
         public bool IsSuccess { get; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }

@@ -2,6 +2,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
+using GalriMex.Office.Shared.UI;
 using GalriMex.Tests.Shared;
 using Xunit;
 
@@ -21,6 +22,28 @@ namespace GalriMex.Tests.PowerPoint
 
                 Assert.True((bool)reply["success"]);
                 Assert.True((bool)reply["data"]["pong"]);
+            }
+        }
+
+        [Fact]
+        public void BrowserThatFailedToStart_StartsOnRetryConnection_AndAnswersAnEarlierPageReady()
+        {
+            // A file where the browser's user data folder belongs makes its start fail.
+            string folder = Path.Combine(AppData, "PowerPointVstoWebView2");
+            Directory.CreateDirectory(AppData);
+            File.WriteAllText(folder, "");
+            using (var powerPoint = new HostSession("powerpoint"))
+            {
+                powerPoint.Command("ribbon OnOpenGalriMexClick");
+                Assert.Contains("pane CyreZo | visible=True | width=475 | url=", powerPoint.Command("state"));
+                var control = (WebView2HostControl)HostSession.OnUi(() => powerPoint.App.AddIn.CustomTaskPanes.Single().Control);
+                var pageReady = control.PageReady; // read before the browser has started
+                File.Delete(folder);
+
+                powerPoint.ClickInPane("Retry Connection");
+
+                Assert.True(pageReady.Wait(5000) && pageReady.Result);
+                Assert.Contains(powerPoint.Command("state"), l => l.StartsWith("pane CyreZo | visible=True") && l.Contains("route=archive"));
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using GalriMex.Office.Shared.Auth;
 using Xunit;
@@ -74,7 +75,10 @@ namespace GalriMex.Tests.Shared
 
             Assert.Equal(valid, AuthSessionSharedService.LoadIsLoggedIn());
             Assert.Equal(valid, AuthSessionSharedService.LoadSessionSnapshot() != null);
-            Assert.Equal(valid, AuthSessionSharedService.LoadHasProjectsManagerRole());
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB"); // day before month
+            try { Assert.Equal(valid, AuthSessionSharedService.LoadHasProjectsManagerRole()); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
     }
 }

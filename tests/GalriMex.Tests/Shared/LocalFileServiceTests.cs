@@ -48,6 +48,7 @@ namespace GalriMex.Tests.Shared
         [Theory]
         [InlineData("Plan R-42.docx", "R-42", null, true)]     // record id in the name
         [InlineData("~$Plan R-42.docx", "R-42", null, false)]  // Office owner file is never the copy
+        [InlineData("R-42.galrimex-sync.json", "R-42", null, false)] // nor a flat-layout sidecar whose file is gone
         [InlineData("Plan UD-7.docx", "R-1", "UD-7", true)]     // UDIN in the name
         [InlineData("Plan UD.docx", "R-1", "UD", false)]        // a UDIN under 3 characters never matches
         public void FindLocalCopy_WithoutSidecar_ScansFileNames(string fileName, string recordId, string? udin, bool found)

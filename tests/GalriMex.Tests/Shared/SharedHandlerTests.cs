@@ -27,7 +27,7 @@ namespace GalriMex.Tests.Shared
         {
             Directory.CreateDirectory(FileLogger.LogDir); // the class constructor removed it
             for (var i = 0; i <= 500; i++) FileLogger.Warn("line-" + i + ";");
-            FileLogger.Warn("password=hunter2");
+            FileLogger.Warn("password=hunter2 Authorization: token k1:s1");
 
             var reply = Run(new ExportLogsCommandHandler(), "{\"openFolder\":false}");
 
@@ -39,6 +39,7 @@ namespace GalriMex.Tests.Shared
             Assert.Contains("line-2;", tail);
             Assert.Contains("password: [REDACTED]", tail);
             Assert.DoesNotContain("hunter2", tail);
+            Assert.DoesNotContain("k1:s1", tail); // the token after the header's scheme word
         }
 
         [Fact]

@@ -23,8 +23,8 @@ namespace GalriMex.Excel.VSTO.Commands
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
             // Missing or null flags count as false.
-            bool isLoggedIn = message?.Payload?.Value<bool>("isLoggedIn") == true;
-            bool hasProjectsManagerRole = message?.Payload?.Value<bool>("hasProjectsManagerRole") == true;
+            bool isLoggedIn = message?.Payload?.Value<bool?>("isLoggedIn") == true;
+            bool hasProjectsManagerRole = message?.Payload?.Value<bool?>("hasProjectsManagerRole") == true;
             List<string> roles = new List<string>();
             if (message?.Payload?["roles"] is JArray rolesArray)
             {

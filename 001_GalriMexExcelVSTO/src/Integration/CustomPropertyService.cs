@@ -368,54 +368,36 @@ namespace GalriMex.Excel.VSTO.Integration
                 {
                     // Rounds up so the final partial chunk is kept; for example 401 chars gives 3.
                     int chunkCount = (int)Math.Ceiling(value.Length / (double)MaxPropertyValueLength);
-                    try
-                    {
-                        // Add failures are swallowed, so a partial write can leave a count with
-                        // fewer parts than it claims.
-                        docProps.Add(
-                            key + ChunkCountSuffix,
-                            false,
-                            MsoDocProperties.msoPropertyTypeString,
-                            chunkCount.ToString(),
-                            Type.Missing);
-                    }
-                    catch
-                    {
-                    }
+                    // An Add that fails throws to the caller, which then reports the write as
+                    // failed instead of believing a partial or missing value was stored.
+                    docProps.Add(
+                        key + ChunkCountSuffix,
+                        false,
+                        MsoDocProperties.msoPropertyTypeString,
+                        chunkCount.ToString(),
+                        Type.Missing);
 
                     for (int index = 0; index < chunkCount; index++)
                     {
                         int from = index * MaxPropertyValueLength;
                         int length = Math.Min(MaxPropertyValueLength, value.Length - from);
                         string chunk = value.Substring(from, length);
-                        try
-                        {
-                            docProps.Add(
-                                key + ChunkSuffix + index,
-                                false,
-                                MsoDocProperties.msoPropertyTypeString,
-                                chunk,
-                                Type.Missing);
-                        }
-                        catch
-                        {
-                        }
+                        docProps.Add(
+                            key + ChunkSuffix + index,
+                            false,
+                            MsoDocProperties.msoPropertyTypeString,
+                            chunk,
+                            Type.Missing);
                     }
                 }
                 else
                 {
-                    try
-                    {
-                        docProps.Add(
-                            key,
-                            false,
-                            MsoDocProperties.msoPropertyTypeString,
-                            value,
-                            Type.Missing);
-                    }
-                    catch
-                    {
-                    }
+                    docProps.Add(
+                        key,
+                        false,
+                        MsoDocProperties.msoPropertyTypeString,
+                        value,
+                        Type.Missing);
                 }
             }
         }

@@ -80,7 +80,8 @@ namespace GalriMex.Excel.VSTO.Integration
                 {
                     var tempFile = Path.Combine(Path.GetTempPath(), $"galrimex-{Guid.NewGuid():N}.xlsx");
                     workbook.SaveCopyAs(tempFile);
-                    return (ReadFileWithRetry(tempFile), workbook.Name);
+                    try { return (ReadFileWithRetry(tempFile), workbook.Name); }
+                    finally { try { File.Delete(tempFile); } catch { /* ignore */ } }
                 }
 
                 // Save through Excel first. A cloud-hosted workbook has a URL path that cannot be
@@ -94,18 +95,19 @@ namespace GalriMex.Excel.VSTO.Integration
                     {
                         return (ReadFileWithRetry(workbook.FullName), workbook.Name);
                     }
-                    // The temporary copies made in this method are not deleted here and stay in
-                    // the temp folder.
+                    // The temporary copies made in this method are deleted once read.
                     var tempFile = Path.Combine(Path.GetTempPath(), $"galrimex-{Guid.NewGuid():N}.xlsx");
                     workbook.SaveCopyAs(tempFile);
-                    return (ReadFileWithRetry(tempFile), workbook.Name);
+                    try { return (ReadFileWithRetry(tempFile), workbook.Name); }
+                    finally { try { File.Delete(tempFile); } catch { /* ignore */ } }
                 }
 
                 var unsaved = Path.Combine(Path.GetTempPath(), $"galrimex-{Guid.NewGuid():N}.xlsx");
                 workbook.SaveCopyAs(unsaved);
                 // A workbook that was never saved has no file name of its own, so a fixed name is
                 // reported.
-                return (ReadFileWithRetry(unsaved), "Untitled.xlsx");
+                try { return (ReadFileWithRetry(unsaved), "Untitled.xlsx"); }
+                finally { try { File.Delete(unsaved); } catch { /* ignore */ } }
             }
             finally
             {
@@ -472,7 +474,8 @@ namespace GalriMex.Excel.VSTO.Integration
             {
                 System.Diagnostics.Trace.WriteLine(
                     "[GalriMex Excel] Failed to relocate active workbook to the local repository: " + ex);
-                return sourcePath;
+                // Where SaveAs had already moved the workbook, the path it now lives at is returned.
+                return workbook.Path.Length > 0 ? workbook.FullName : sourcePath;
             }
             finally
             {
@@ -484,8 +487,8 @@ namespace GalriMex.Excel.VSTO.Integration
         {
             var doc = GetActiveDocumentBytes();
             var localPath = this._localFileService.GetRepositoryFilePath(recordId, desiredFileName);
-            // The target directory is not created here, so this write depends on it already
-            // existing.
+            // The repository folder is created first, as the other repository writes do.
+            this._localFileService.EnsureRootFolderExists();
             File.WriteAllBytes(localPath, doc.Bytes);
             return doc;
         }

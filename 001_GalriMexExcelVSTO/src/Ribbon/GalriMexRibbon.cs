@@ -769,6 +769,11 @@ namespace GalriMex.Excel.VSTO.Ribbon
                 return;
             }
 
+            // The workbook whose record id was read is taken now, before the first await, so a
+            // switch to another workbook while the server answers changes nothing below.
+            Microsoft.Office.Interop.Excel.Workbook wb = null;
+            try { wb = _addIn.Application.ActiveWorkbook; } catch { }
+
             // Set before the first await and reset in finally, so every early return below
             // (already completed, confirmation declined) re-enables the button. There is one flag
             // for the whole ribbon, so a completion running on one workbook disables the button
@@ -783,7 +788,7 @@ namespace GalriMex.Excel.VSTO.Ribbon
                 var state = await _lifecycleService.GetStateAsync(recordId);
                 if (state.LifecycleCompleted)
                 {
-                    RememberCompleted(recordId);
+                    RememberCompleted(recordId, wb);
                     MessageBox.Show(
                         "This Document Archive lifecycle is already completed.\n\n" +
                         LifecycleCompletionConfirmationDialog.CompletedDetails(state),
@@ -798,8 +803,6 @@ namespace GalriMex.Excel.VSTO.Ribbon
                     return;
                 }
 
-                Microsoft.Office.Interop.Excel.Workbook wb = null;
-                try { wb = _addIn.Application.ActiveWorkbook; } catch { }
                 if (wb == null)
                 {
                     throw new InvalidOperationException("No active Excel workbook is open.");
@@ -817,7 +820,7 @@ namespace GalriMex.Excel.VSTO.Ribbon
                 }
 
                 var propertyService = new CustomPropertyService(_addIn);
-                var props = propertyService.ReadProperties(new[] { "GalriMex_LastSyncedRemoteVersion" });
+                var props = propertyService.ReadProperties(wb, new[] { "GalriMex_LastSyncedRemoteVersion" });
                 // TryGetValue leaves expectedVersion null when the property is absent, and that
                 // null is passed on as-is.
                 props.TryGetValue("GalriMex_LastSyncedRemoteVersion", out var expectedVersion);
@@ -830,8 +833,8 @@ namespace GalriMex.Excel.VSTO.Ribbon
 
                 // From here on IsLifecycleCompleted answers true for this record ID for the rest
                 // of the session, whatever the property write does. The stamp is written while
-                // this workbook is still the active one; after the close it would land on the next.
-                RememberCompleted(recordId);
+                // this workbook is still open; after the close it would be gone.
+                RememberCompleted(recordId, wb);
 
                 // Close the workbook without prompting (already saved)
                 try
@@ -915,7 +918,7 @@ namespace GalriMex.Excel.VSTO.Ribbon
             }
         }
 
-        private void RememberCompleted(string recordId)
+        private void RememberCompleted(string recordId, Microsoft.Office.Interop.Excel.Workbook workbook)
         {
             // The in-memory set is updated first, so the lifecycle counts as completed for this
             // session even if the property write below fails.
@@ -923,7 +926,7 @@ namespace GalriMex.Excel.VSTO.Ribbon
             try
             {
                 var propertyService = new CustomPropertyService(_addIn);
-                propertyService.WriteProperties(new System.Collections.Generic.Dictionary<string, string>
+                propertyService.WriteProperties(workbook, new System.Collections.Generic.Dictionary<string, string>
                 {
                     ["GalriMex_LifecycleCompleted"] = "true"
                 });

@@ -515,19 +515,21 @@ namespace GalriMex.Excel.VSTO.TaskPane
             if (window != null)
             {
                 int hwnd = GetWindowHandle(window);
-                if (hwnd != 0) _panesByHwnd.Remove(hwnd);
                 if (TryGetPaneForWindow(window, out var pane))
                 {
                     try
                     {
                         pane.Visible = false;
                         (pane.Control as IDisposable)?.Dispose();
+                        _addIn.CustomTaskPanes.Remove(pane);
                     }
                     catch (Exception ex)
                     {
                         Trace.WriteLine("[GalriMex] Failed to close the task pane for a closing document: " + ex);
                     }
                 }
+                // Dropped after the lookup, which would otherwise write the handle back.
+                if (hwnd != 0) _panesByHwnd.Remove(hwnd);
             }
 
             // The wide window is shared by all workbooks, so it is closed only with the last

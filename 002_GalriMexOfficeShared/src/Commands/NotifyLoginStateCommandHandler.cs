@@ -28,9 +28,10 @@ namespace GalriMex.Office.Shared.Commands
 
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
-            // A missing message or payload means logged out, with no projects-manager role.
-            var isLoggedIn = message?.Payload?.Value<bool>("isLoggedIn") ?? false;
-            var hasProjectsManagerRole = message?.Payload?.Value<bool>("hasProjectsManagerRole") ?? false;
+            // A missing message or payload, or a null flag, means logged out, with no
+            // projects-manager role.
+            var isLoggedIn = message?.Payload?.Value<bool?>("isLoggedIn") ?? false;
+            var hasProjectsManagerRole = message?.Payload?.Value<bool?>("hasProjectsManagerRole") ?? false;
             var roles = new System.Collections.Generic.List<string>();
             var parsedRoles = message?.Payload?["roles"] as JArray;
             if (parsedRoles != null)

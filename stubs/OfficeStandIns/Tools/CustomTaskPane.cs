@@ -21,6 +21,13 @@ namespace Microsoft.Office.Tools
             return pane;
         }
 
+        /// <summary>Removes the pane and disposes it, as VSTO does.</summary>
+        public bool Remove(CustomTaskPane customTaskPane)
+        {
+            customTaskPane.Dispose();
+            return _panes.Remove(customTaskPane);
+        }
+
         public IEnumerator<CustomTaskPane> GetEnumerator() => _panes.ToList().GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

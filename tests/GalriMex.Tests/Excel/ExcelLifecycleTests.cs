@@ -81,7 +81,15 @@ namespace GalriMex.Tests.Excel
                 excel.Command("type Budget final");
                 Assert.Equal("True True Mark Completed", Ribbon(excel, "OnGetLifecycleCompleteEnabled OnGetSaveAsNewVersionEnabled OnGetLifecycleCompleteLabel"));
 
-                Assert.StartsWith("dialog< Mark Lifecycle Completed? | ", Dialog(excel, "ribbon OnLifecycleCompleteClick"));
+                // Forecast becomes the active workbook while the server's answer is awaited.
+                var addIn = (GalriMex.Excel.VSTO.ThisAddIn)excel.App.AddIn;
+                HostSession.OnUi(() =>
+                {
+                    addIn.Ribbon.OnLifecycleCompleteClick(null);
+                    addIn.Application.Workbooks.Cast<Microsoft.Office.Interop.Excel.Workbook>().Single(w => w.Name == "Forecast.xlsx").Activate();
+                    return 0;
+                });
+                Assert.StartsWith("dialog< Mark Lifecycle Completed? | ", Dialog(excel, "dialog"));
                 Assert.StartsWith("dialog< CyreZo | Lifecycle completed successfully.  Completed by: anna@example.com Completed on: ",
                     Dialog(excel, "dialog click Mark Completed"));
                 excel.Command("dialog click OK");
@@ -97,7 +105,8 @@ namespace GalriMex.Tests.Excel
                 Assert.False(File.Exists(Path.Combine(Repo, "Budget.xlsx")));
                 Assert.False(File.Exists(Path.Combine(Repo, "_sync", "DA-1.galrimex-sync.json")));
                 Assert.DoesNotContain(excel.Command("state"), l => l.StartsWith("document Budget.xlsx"));
-                // The workbook active after the close is not stamped completed, and its buttons stay enabled.
+                // The workbook active at the confirmation stays open and is not stamped completed, and its buttons stay enabled.
+                Assert.True(File.Exists(Path.Combine(Repo, "Forecast.xlsx")));
                 Assert.DoesNotContain("GalriMex_LifecycleCompleted", Document(excel, "Forecast.xlsx"));
                 Assert.Equal("True True", Ribbon(excel, "OnGetLifecycleCompleteEnabled OnGetSaveAsNewVersionEnabled"));
             }

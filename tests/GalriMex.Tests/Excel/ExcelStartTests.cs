@@ -38,6 +38,10 @@ namespace GalriMex.Tests.Excel
 
                 Assert.True((bool)reply["success"]);
                 Assert.True((bool)reply["data"]["alive"]);
+
+                // Closing the document takes its pane away with it.
+                excel.Command("close");
+                Assert.DoesNotContain(excel.Command("state"), l => l.StartsWith("pane "));
             }
         }
 

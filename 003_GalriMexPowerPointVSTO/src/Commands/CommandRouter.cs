@@ -130,9 +130,10 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
-            // Missing flags default to false, so a payload without them is read as logged out.
-            bool isLoggedIn = message?.Payload?.Value<bool>("isLoggedIn") ?? false;
-            bool hasPmRole = message?.Payload?.Value<bool>("hasProjectsManagerRole") ?? false;
+            // Missing or null flags default to false, so a payload without them is read as logged
+            // out.
+            bool isLoggedIn = message?.Payload?.Value<bool?>("isLoggedIn") ?? false;
+            bool hasPmRole = message?.Payload?.Value<bool?>("hasProjectsManagerRole") ?? false;
 
             var roles = new List<string>();
             if (message?.Payload?["roles"] is JArray rolesArray)

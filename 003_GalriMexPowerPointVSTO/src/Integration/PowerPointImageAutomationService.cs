@@ -50,14 +50,17 @@ public class PowerPointImageAutomationService
             float width = targetShape.Width;
             float height = targetShape.Height;
 
+            // A picture contained with its aspect ratio is added at its own size (-1), so that its
+            // proportions are known when it is scaled into the box below.
+            bool contain = targetConfig != null && targetConfig.PreserveAspectRatio && targetConfig.Fit == "contain";
             var newPicShape = slide.Shapes.AddPicture(
                 FileName: localFilePath,
                 LinkToFile: MsoTriState.msoFalse,
                 SaveWithDocument: MsoTriState.msoTrue,
                 Left: left,
                 Top: top,
-                Width: width,
-                Height: height
+                Width: contain ? -1 : width,
+                Height: contain ? -1 : height
             );
 
             if (targetConfig != null && targetConfig.PreserveAspectRatio)
@@ -69,8 +72,8 @@ public class PowerPointImageAutomationService
                     // Re-apply aspect ratio scaled inside bounding box
                     float origW = newPicShape.Width;
                     float origH = newPicShape.Height;
-                    // Because the picture was added at exactly width by height, origW and origH
-                    // equal the box, so the ratio is 1 unless LockAspectRatio changed the size.
+                    // The picture was added at its own size, so origW and origH carry its
+                    // proportions.
                     float ratio = Math.Min(width / origW, height / origH);
                     newPicShape.Width = origW * ratio;
                     newPicShape.Height = origH * ratio;

@@ -418,7 +418,8 @@ namespace GalriMex.PowerPoint.VSTO.Integration
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine("[GalriMex PowerPoint] Failed to relocate active presentation to the local repository: " + ex);
-                return fullName;
+                // Where SaveAs had already moved the deck, the path it now lives at is returned.
+                return pres.Path.Length > 0 ? pres.FullName : fullName;
             }
             finally
             {
@@ -433,7 +434,8 @@ namespace GalriMex.PowerPoint.VSTO.Integration
         public (byte[] Bytes, string FileName) ImportActiveDocumentToRepository(string recordId, string desiredFileName)
         {
             (byte[] Bytes, string FileName) content = GetActiveDocumentBytes();
-            // The repository folder is assumed to exist; WriteAllBytes does not create it.
+            // WriteAllBytes does not create the repository folder, so it is created first.
+            _localFileService.EnsureRootFolderExists();
             File.WriteAllBytes(_localFileService.GetRepositoryFilePath(recordId, desiredFileName), content.Bytes);
             return content;
         }
@@ -444,7 +446,9 @@ namespace GalriMex.PowerPoint.VSTO.Integration
             var pres = ActivePresentationOrNull();
             if (pres != null)
             {
-                // Close discards unsaved changes without prompting; saveChanges is not consulted.
+                // Close discards unsaved changes without prompting, so with saveChanges the deck is
+                // saved first.
+                if (saveChanges) pres.Save();
                 pres.Close();
             }
         }

@@ -602,22 +602,24 @@ namespace GalriMex.PowerPoint.VSTO.TaskPane
             if (window != null)
             {
                 var windowHandle = GetWindowHandle(window);
-                if (windowHandle != 0)
-                {
-                    _panesByHwnd.Remove(windowHandle);
-                }
-
                 if (TryGetPaneForWindow(window, out var pane))
                 {
                     try
                     {
                         pane.Visible = false;
                         (pane.Control as IDisposable)?.Dispose();
+                        _addIn.CustomTaskPanes.Remove(pane);
                     }
                     catch (Exception disposeEx)
                     {
                         System.Diagnostics.Trace.WriteLine("[GalriMex] Failed to close the task pane for a closing document: " + disposeEx);
                     }
+                }
+
+                // Dropped after the lookup, which would otherwise write the handle back.
+                if (windowHandle != 0)
+                {
+                    _panesByHwnd.Remove(windowHandle);
                 }
             }
 

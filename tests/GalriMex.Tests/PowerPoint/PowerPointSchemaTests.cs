@@ -19,7 +19,7 @@ namespace GalriMex.Tests.PowerPoint
                 Slide("Section=ItemSlide", Sp("Item", "{{Name}} costs {{Price}}")),
                 Slide("Section=Summary", Table("Lines", "Item", "Qty"), Sp("Logo", "logo"), Sp("Foot", "Total {{Total}}, due {{Due}}")));
             string logo = Path.Combine(Repo, "logo.png");
-            using (var image = new Bitmap(2, 1)) image.Save(logo, ImageFormat.Png);
+            using (var image = new Bitmap(1, 2)) image.Save(logo, ImageFormat.Png);
 
             using (var powerPoint = new HostSession("powerpoint"))
             {
@@ -50,6 +50,13 @@ namespace GalriMex.Tests.PowerPoint
                 "ItemSlide: Item=Nut costs 1.5",
                 "Summary: Lines=Item|Qty/Bolt|10/Nut|20; Foot=Total 1200, due May; Picture 3=[picture]",
             }, Slides(path));
+            // The 1x2 logo is contained in the 100x50 pt box, keeping its proportions: 25x50 pt, centred.
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(path))
+            {
+                var xfrm = System.Xml.Linq.XDocument.Load(zip.GetEntry("ppt/slides/slide5.xml").Open()).Descendants().Single(e => e.Name.LocalName == "pic")
+                    .Descendants().Single(e => e.Name.LocalName == "xfrm").Elements().SelectMany(e => e.Attributes()).Select(a => a.Value);
+                Assert.Equal(new[] { "476250", "0", "317500", "635000" }, xfrm);
+            }
         }
 
         /// <summary>The condition's slide stays when the condition holds for the answer the page sends.</summary>

@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using GalriMex.Office.Shared.UI;
 using GalriMex.Tests.Shared;
@@ -22,13 +23,19 @@ namespace GalriMex.Tests.PowerPoint
 
                 Assert.True((bool)reply["success"]);
                 Assert.True((bool)reply["data"]["pong"]);
+
+                // Closing the document takes its pane away with it.
+                powerPoint.Command("close");
+                Assert.DoesNotContain(powerPoint.Command("state"), l => l.StartsWith("pane "));
             }
         }
 
         [Fact]
         public void BrowserThatFailedToStart_StartsOnRetryConnection_AndAnswersAnEarlierPageReady()
         {
-            // A file where the browser's user data folder belongs makes its start fail.
+            // A file where the browser's user data folder belongs makes its start fail, in a process
+            // that has no browser environment yet.
+            ((System.Collections.IDictionary)typeof(WebView2HostControl).GetField("_environmentCache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             string folder = Path.Combine(AppData, "PowerPointVstoWebView2");
             Directory.CreateDirectory(AppData);
             File.WriteAllText(folder, "");

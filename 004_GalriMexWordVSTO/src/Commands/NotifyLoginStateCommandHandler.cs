@@ -22,10 +22,10 @@ namespace GalriMex.Word.VSTO.Commands
 
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
-            // Missing flags default to false. A value that cannot convert to bool throws and
-            // reaches the router as UNEXPECTED_ERROR.
-            var isLoggedIn = message?.Payload?["isLoggedIn"]?.Value<bool>() ?? false;
-            var hasManagerRole = message?.Payload?["hasProjectsManagerRole"]?.Value<bool>() ?? false;
+            // Missing or null flags default to false. A value that cannot convert to bool throws
+            // and reaches the router as UNEXPECTED_ERROR.
+            var isLoggedIn = message?.Payload?["isLoggedIn"]?.Value<bool?>() ?? false;
+            var hasManagerRole = message?.Payload?["hasProjectsManagerRole"]?.Value<bool?>() ?? false;
 
             var roles = new List<string>();
             var rolesToken = message?.Payload?["roles"] as Newtonsoft.Json.Linq.JArray;

@@ -454,10 +454,10 @@ namespace GalriMex.Word.VSTO.Integration
             }
             catch (Exception ex)
             {
-                // Any earlier failure returns the original path, which is null for a never-saved
-                // document.
+                // A failure before SaveAs2 returns the original path, which is null for a
+                // never-saved document; after it, the repository path the document now lives at.
                 System.Diagnostics.Trace.WriteLine($"[GalriMex] Failed to relocate active document to the local repository: {ex}");
-                return originalFullPath;
+                return doc.Path.Length > 0 ? doc.FullName : originalFullPath;
             }
             finally
             {

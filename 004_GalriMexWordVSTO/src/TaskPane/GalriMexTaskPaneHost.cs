@@ -518,10 +518,10 @@ namespace GalriMex.Word.VSTO.TaskPane
             // Document is about to close, so release the native pane immediately.
             if (window != null)
             {
-                // The handle entry is dropped first. The pane itself is then still found by
-                // scanning CustomTaskPanes, hidden and its control disposed.
+                // The pane is hidden, its control disposed and the pane removed from
+                // CustomTaskPanes. The handle entry is dropped after the lookup, which would
+                // otherwise write it back.
                 int closingWindowHandle = GetWindowHandle(window);
-                if (closingWindowHandle != 0) _panesByHwnd.Remove(closingWindowHandle);
 
                 Office.CustomTaskPane pane;
                 if (TryGetPaneForWindow(window, out pane))
@@ -530,12 +530,14 @@ namespace GalriMex.Word.VSTO.TaskPane
                     {
                         pane.Visible = false;
                         (pane.Control as IDisposable)?.Dispose();
+                        _addIn.CustomTaskPanes.Remove(pane);
                     }
                     catch (Exception exception)
                     {
                         System.Diagnostics.Trace.WriteLine("[GalriMex] Failed to close the task pane for a closing document: " + exception);
                     }
                 }
+                if (closingWindowHandle != 0) _panesByHwnd.Remove(closingWindowHandle);
             }
 
             // If this was the last document, also close the wide window

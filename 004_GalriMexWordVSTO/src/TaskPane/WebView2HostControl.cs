@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 using System.Windows.Forms;
@@ -48,19 +49,20 @@ namespace GalriMex.Word.VSTO.TaskPane
                 // creates a new environment instead of rethrowing the old error.
                 if (existingTask.IsFaulted || existingTask.IsCanceled)
                 {
-                    _environmentCache.TryRemove(userDataFolder, out _);
+                    ((ICollection<KeyValuePair<string, Task<CoreWebView2Environment>>>)_environmentCache).Remove(new KeyValuePair<string, Task<CoreWebView2Environment>>(userDataFolder, existingTask));
                 }
                 else
                 {
                     try
                     {
                         // An in-flight task can still fault while it is awaited. The catch evicts
-                        // it, and this caller goes on to create a new one.
+                        // that task only, never a newer entry another waiter already added, and
+                        // this caller goes on to create or share a new one.
                         return await existingTask;
                     }
                     catch
                     {
-                        _environmentCache.TryRemove(userDataFolder, out _);
+                        ((ICollection<KeyValuePair<string, Task<CoreWebView2Environment>>>)_environmentCache).Remove(new KeyValuePair<string, Task<CoreWebView2Environment>>(userDataFolder, existingTask));
                     }
                 }
             }
@@ -164,9 +166,9 @@ namespace GalriMex.Word.VSTO.TaskPane
         public Task<bool> Ready => _readyTcs.Task;
 
         /// <summary>
-        /// A new source is created before each Navigate, so read PageReady after starting a
-        /// navigation. A task fetched earlier belongs to the previous navigation. Reload does not
-        /// replace it.
+        /// A completed source is replaced before each Navigate, so read PageReady after starting a
+        /// navigation. An unfinished one carries over to the next navigation, so a task fetched
+        /// earlier still gets an answer. Reload does not replace it.
         /// </summary>
         private TaskCompletionSource<bool> _pageReadyTcs = new TaskCompletionSource<bool>();
         public Task<bool> PageReady => _pageReadyTcs.Task;
@@ -183,6 +185,7 @@ namespace GalriMex.Word.VSTO.TaskPane
         private string _lastAttemptedUrl;
         private Stopwatch _navigationStopwatch;
         private bool _isShowingServiceUnavailablePage;
+        private ulong _navigationId;
         private bool _disposed;
 
         /// <summary>
@@ -375,7 +378,7 @@ namespace GalriMex.Word.VSTO.TaskPane
                 if (!string.IsNullOrEmpty(navUrl) && _webView.CoreWebView2 != null)
                 {
                     // A fresh PageReady for this navigation, completed in OnNavigationCompleted.
-                    _pageReadyTcs = new TaskCompletionSource<bool>();
+                    if (_pageReadyTcs.Task.IsCompleted) _pageReadyTcs = new TaskCompletionSource<bool>();
                     _navigationStopwatch = Stopwatch.StartNew();
                     _webView.CoreWebView2.Navigate(navUrl);
                 }
@@ -709,13 +712,14 @@ namespace GalriMex.Word.VSTO.TaskPane
             }
             try
             {
-                ShowLoading("Loading CyreZo...");
-                // ShowLoading runs before this check, so the loading panel stays up while the
-                // browser is not initialized.
+                // Without a browser only the target is recorded: before initialization the
+                // loading panel is already up, and after a failed one (or once the browser exited)
+                // the error panel with Retry Connection stays.
                 if (_webView?.CoreWebView2 == null) return;
-                _pageReadyTcs = new TaskCompletionSource<bool>();
+                ShowLoading("Loading CyreZo...");
+                if (_pageReadyTcs.Task.IsCompleted) _pageReadyTcs = new TaskCompletionSource<bool>();
                 _navigationStopwatch = Stopwatch.StartNew();
-                _webView.CoreWebView2.Navigate(url);
+                _webView.CoreWebView2.Navigate(string.IsNullOrEmpty(url) ? _lastAttemptedUrl : url);
             }
             catch (Exception ex) { Trace.WriteLine("[GalriMex] Navigate failed: " + ex); }
         }
@@ -784,6 +788,7 @@ namespace GalriMex.Word.VSTO.TaskPane
         /// </summary>
         private void OnNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
+            _navigationId = e.NavigationId;
             if (string.IsNullOrEmpty(e.Uri) || e.Uri.StartsWith("data:") || e.Uri.StartsWith("about:blank"))
                 return;
 
@@ -801,6 +806,9 @@ namespace GalriMex.Word.VSTO.TaskPane
 
         private void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
+            // An earlier navigation cancelled by a newer one is not this page's answer.
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled && e.NavigationId != _navigationId)
+                return;
             long? elapsedMs = _navigationStopwatch?.ElapsedMilliseconds;
             _navigationStopwatch = null;
 
@@ -991,6 +999,14 @@ namespace GalriMex.Word.VSTO.TaskPane
         /// </summary>
         private async Task RetryConnectionAsync()
         {
+            // Without a browser (initialization failed, or its process exited and the control was
+            // recreated) there is nothing to navigate: initialization runs again and loads the
+            // last target itself.
+            if (_webView?.CoreWebView2 == null)
+            {
+                await InitializeAsync();
+                return;
+            }
             ShowLoading("Connecting to CyreZo...");
             string targetUrl = _lastAttemptedUrl ?? _initialUrl ?? _configuration.WebAppUrl;
             try

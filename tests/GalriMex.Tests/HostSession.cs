@@ -43,13 +43,12 @@ namespace GalriMex.Tests
                 .FirstOrDefault(m => (string)m["id"] == id) ?? throw new InvalidOperationException("No answer to " + json);
         }
 
-        /// <summary>Clicks a button of the visible pane's own panels by its text; returns the pane's control.</summary>
-        public Control ClickInPane(string text) => OnUi(() =>
+        /// <summary>Clicks a button of the visible pane's own panels by its text.</summary>
+        public void ClickInPane(string text) => OnUi(() =>
         {
-            Control pane = App.AddIn.CustomTaskPanes.Single(p => p.Visible).Control;
             IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
-            All(pane).OfType<Button>().Single(b => b.Text == text).PerformClick();
-            return pane;
+            All(App.AddIn.CustomTaskPanes.Single(p => p.Visible).Control).OfType<Button>().Single(b => b.Text == text).PerformClick();
+            return true;
         });
 
         /// <summary>Closes a dialog a failed test left open, so it cannot hold the next test, then quits.</summary>

@@ -46,8 +46,8 @@ namespace GalriMex.Office.Shared.Commands
                 // sent.
                 if (!hasProjectsManagerRole)
                 {
-                    var hasJobExecutive = roles.Any(r => AuthSessionSharedService.IsProjectsManagerRoleName(r));
-                    if (hasJobExecutive)
+                    var rolesIncludeProjectsManager = roles.Any(r => AuthSessionSharedService.IsProjectsManagerRoleName(r));
+                    if (rolesIncludeProjectsManager)
                     {
                         hasProjectsManagerRole = true;
                     }

@@ -16,17 +16,17 @@ namespace GalriMex.Office.Shared.Services
         /// The id is JSON-serialized so it lands in the script as a quoted, escaped string literal.
         /// For example, ab"c becomes "ab\"c".
         /// </summary>
-        public static string BuildGetStateScript(string documentArchive)
+        public static string BuildGetStateScript(string recordId)
         {
-            RequireRecordId(documentArchive);
-            var id = JsonConvert.SerializeObject(documentArchive);
+            RequireRecordId(recordId);
+            var id = JsonConvert.SerializeObject(recordId);
             return BuildApiClientScript("get", id);
         }
 
-        public static string BuildMarkCompletedScript(string documentArchive)
+        public static string BuildMarkCompletedScript(string recordId)
         {
-            RequireRecordId(documentArchive);
-            var id = JsonConvert.SerializeObject(documentArchive);
+            RequireRecordId(recordId);
+            var id = JsonConvert.SerializeObject(recordId);
             return BuildApiClientScript("complete", id);
         }
 

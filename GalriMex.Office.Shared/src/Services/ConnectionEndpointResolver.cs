@@ -161,7 +161,7 @@ namespace GalriMex.Office.Shared.Services
                         // Returns once headers arrive, without reading the body. Any response
                         // counts as reachable, including error status codes. Only exceptions and
                         // timeouts give false.
-                        var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+                        await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                         return true;
                     }
                 }

@@ -261,8 +261,8 @@ namespace GalriMex.Office.Shared.UI
             {
                 // The border is chosen from the cursor position at paint time, not from setHover's
                 // argument. setHover only forces the repaint.
-                var bc = panel.ClientRectangle.Contains(panel.PointToClient(Cursor.Position)) ? BorderHoverColor : BorderColor;
-                using (var pen = new Pen(bc, 1.5f))
+                var outlineColor = panel.ClientRectangle.Contains(panel.PointToClient(Cursor.Position)) ? BorderHoverColor : BorderColor;
+                using (var pen = new Pen(outlineColor, 1.5f))
                 {
                     // Width - 1 and Height - 1 keep the right and bottom edges inside the panel's
                     // client area.

@@ -110,8 +110,8 @@ namespace GalriMex.Office.Shared.LocalRepository
                 {
                     // Excel exposes Hwnd on Application; Word and PowerPoint expose it through
                     // ActiveWindow.
-                    int activeWindow = progId == "Excel.Application" ? (int)app.Hwnd : (int)app.ActiveWindow.Hwnd;
-                    NativeWindowActivator.Activate(activeWindow);
+                    int hwnd = progId == "Excel.Application" ? (int)app.Hwnd : (int)app.ActiveWindow.Hwnd;
+                    NativeWindowActivator.Activate(hwnd);
                 }
                 catch
                 {

@@ -10,11 +10,11 @@ namespace GalriMex.Excel.VSTO.Commands
 {
     public class CloseAndDeleteLocalCopyCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
 
-        public CloseAndDeleteLocalCopyCommandHandler(ExcelInteropService ExcelInteropService)
+        public CloseAndDeleteLocalCopyCommandHandler(ExcelInteropService excelInteropService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
         }
 
         public string Action => "CLOSE_AND_DELETE_LOCAL_COPY";
@@ -34,7 +34,7 @@ namespace GalriMex.Excel.VSTO.Commands
 
             try
             {
-                _ExcelInteropService.CloseActiveDocumentAndDeleteLocalCopy(recordId!);
+                _excelInteropService.CloseActiveDocumentAndDeleteLocalCopy(recordId!);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, null));
             }
             catch (InvalidOperationException invEx)

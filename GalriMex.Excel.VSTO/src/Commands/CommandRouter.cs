@@ -74,7 +74,7 @@ namespace GalriMex.Excel.VSTO.Commands
         {
             var repository = new LocalFileService();
             // Handlers share these single service instances for the lifetime of the router.
-            var ExcelInteropService = new ExcelInteropService(addIn);
+            var excelInteropService = new ExcelInteropService(addIn);
             var customPropertyService = new CustomPropertyService(addIn);
 
             var router = new CommandRouter();
@@ -82,29 +82,29 @@ namespace GalriMex.Excel.VSTO.Commands
             router.Register(new NotifyLoginStateCommandHandler(addIn));
             router.Register(new GetAddinInfoCommandHandler(addIn.Configuration));
             router.Register(new GetWordVersionCommandHandler(addIn));
-            router.Register(new GetActiveDocumentCommandHandler(ExcelInteropService));
-            router.Register(new GetActiveDocumentPathCommandHandler(ExcelInteropService));
-            router.Register(new GetActiveDocumentBytesCommandHandler(ExcelInteropService));
+            router.Register(new GetActiveDocumentCommandHandler(excelInteropService));
+            router.Register(new GetActiveDocumentPathCommandHandler(excelInteropService));
+            router.Register(new GetActiveDocumentBytesCommandHandler(excelInteropService));
             router.Register(new GetActiveDocumentPropertiesCommandHandler(customPropertyService));
-            router.Register(new SetDocumentPropertiesCommandHandler(customPropertyService, ExcelInteropService, repository, addIn));
-            router.Register(new OpenDocumentCommandHandler(ExcelInteropService, customPropertyService, repository));
-            router.Register(new InsertTemplateCommandHandler(ExcelInteropService, customPropertyService, addIn, repository));
+            router.Register(new SetDocumentPropertiesCommandHandler(customPropertyService, excelInteropService, repository, addIn));
+            router.Register(new OpenDocumentCommandHandler(excelInteropService, customPropertyService, repository));
+            router.Register(new InsertTemplateCommandHandler(excelInteropService, customPropertyService, addIn, repository));
             router.Register(new OpenTaskPaneRouteCommandHandler(taskPaneHost));
             router.Register(new CloseTaskPaneCommandHandler(taskPaneHost));
             router.Register(new SetTaskPaneWidthCommandHandler(taskPaneHost));
-            router.Register(new CreateBlankDocumentCommandHandler(ExcelInteropService));
-            router.Register(new LocateRecordCommandHandler(ExcelInteropService, repository));
-            router.Register(new OpenLocalCopyCommandHandler(ExcelInteropService));
-            router.Register(new ImportToRepositoryCommandHandler(ExcelInteropService, repository));
-            router.Register(new CloseAndDeleteLocalCopyCommandHandler(ExcelInteropService));
-            router.Register(new RelocateToRepositoryCommandHandler(ExcelInteropService));
+            router.Register(new CreateBlankDocumentCommandHandler(excelInteropService));
+            router.Register(new LocateRecordCommandHandler(excelInteropService, repository));
+            router.Register(new OpenLocalCopyCommandHandler(excelInteropService));
+            router.Register(new ImportToRepositoryCommandHandler(excelInteropService, repository));
+            router.Register(new CloseAndDeleteLocalCopyCommandHandler(excelInteropService));
+            router.Register(new RelocateToRepositoryCommandHandler(excelInteropService));
             router.Register(new SaveDraftAnswersCommandHandler(repository));
             router.Register(new GetDraftAnswersCommandHandler(repository));
-            router.Register(new ListLocalDocumentsCommandHandler(repository, ExcelInteropService.GetDocumentOpenStatus));
+            router.Register(new ListLocalDocumentsCommandHandler(repository, excelInteropService.GetDocumentOpenStatus));
             router.Register(new OpenLocalDocumentsFolderCommandHandler(repository));
             router.Register(new SaveArchiveCopyToRepositoryCommandHandler(repository));
             router.Register(new GetLocalFileBytesCommandHandler(repository, addIn));
-            router.Register(new InsertTextAtSelectionCommandHandler(ExcelInteropService));
+            router.Register(new InsertTextAtSelectionCommandHandler(excelInteropService));
             router.Register(new ExportLogsCommandHandler());
             router.Register(new NotifyServerReachabilityCommandHandler());
             return router;

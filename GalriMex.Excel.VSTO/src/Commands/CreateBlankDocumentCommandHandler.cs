@@ -8,11 +8,11 @@ namespace GalriMex.Excel.VSTO.Commands
 {
     public class CreateBlankDocumentCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
 
-        public CreateBlankDocumentCommandHandler(ExcelInteropService ExcelInteropService)
+        public CreateBlankDocumentCommandHandler(ExcelInteropService excelInteropService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
         }
 
         public string Action => "CREATE_BLANK_DOCUMENT";
@@ -22,7 +22,7 @@ namespace GalriMex.Excel.VSTO.Commands
             var recordId = message.Payload?["recordId"]?.ToString();
             var suggestedFileName = message.Payload?["fileName"]?.ToString();
 
-            _ExcelInteropService.CreateNewBlankDocument(recordId, suggestedFileName);
+            _excelInteropService.CreateNewBlankDocument(recordId, suggestedFileName);
             return Task.FromResult(BridgeResponse.Ok(message.Id, Action));
         }
     }

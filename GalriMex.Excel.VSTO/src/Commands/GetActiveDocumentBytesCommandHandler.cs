@@ -9,11 +9,11 @@ namespace GalriMex.Excel.VSTO.Commands
 {
     public class GetActiveDocumentBytesCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
 
-        public GetActiveDocumentBytesCommandHandler(ExcelInteropService ExcelInteropService)
+        public GetActiveDocumentBytesCommandHandler(ExcelInteropService excelInteropService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
         }
 
         public string Action => "GET_ACTIVE_DOCUMENT_BYTES";
@@ -24,7 +24,7 @@ namespace GalriMex.Excel.VSTO.Commands
             {
                 // An InvalidOperationException from this call is mapped to NO_ACTIVE_DOCUMENT; any
                 // other exception becomes DOCUMENT_OPEN_FAILED.
-                var (bytes, fileName) = _ExcelInteropService.GetActiveDocumentBytes();
+                var (bytes, fileName) = _excelInteropService.GetActiveDocumentBytes();
                 var data = new
                 {
                     contentBase64 = Convert.ToBase64String(bytes),

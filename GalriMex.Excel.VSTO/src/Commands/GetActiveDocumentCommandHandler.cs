@@ -8,18 +8,18 @@ namespace GalriMex.Excel.VSTO.Commands
 {
     public class GetActiveDocumentCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
 
-        public GetActiveDocumentCommandHandler(ExcelInteropService ExcelInteropService)
+        public GetActiveDocumentCommandHandler(ExcelInteropService excelInteropService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
         }
 
         public string Action => "GET_ACTIVE_DOCUMENT";
 
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
-            ActiveDocumentInfo info = _ExcelInteropService.GetActiveDocumentInfo();
+            ActiveDocumentInfo info = _excelInteropService.GetActiveDocumentInfo();
             // A null result is reported as a NO_ACTIVE_DOCUMENT failure rather than as an Ok
             // response with no data.
             if (info == null)

@@ -8,18 +8,18 @@ namespace GalriMex.Excel.VSTO.Commands
 {
     public class GetActiveDocumentPathCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
 
-        public GetActiveDocumentPathCommandHandler(ExcelInteropService ExcelInteropService)
+        public GetActiveDocumentPathCommandHandler(ExcelInteropService excelInteropService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
         }
 
         public string Action => "GET_ACTIVE_DOCUMENT_PATH";
 
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
-            ActiveDocumentInfo info = _ExcelInteropService.GetActiveDocumentInfo();
+            ActiveDocumentInfo info = _excelInteropService.GetActiveDocumentInfo();
             if (info == null)
             {
                 return Task.FromResult(BridgeResponse.Fail(

@@ -11,12 +11,12 @@ namespace GalriMex.Excel.VSTO.Commands
 {
     public class ImportToRepositoryCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
         private readonly LocalFileService _localFileService;
 
-        public ImportToRepositoryCommandHandler(ExcelInteropService ExcelInteropService, LocalFileService localFileService)
+        public ImportToRepositoryCommandHandler(ExcelInteropService excelInteropService, LocalFileService localFileService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
             _localFileService = localFileService;
         }
 
@@ -37,7 +37,7 @@ namespace GalriMex.Excel.VSTO.Commands
 
             try
             {
-                var (fileBytes, fileName) = _ExcelInteropService.GetActiveDocumentBytes();
+                var (fileBytes, fileName) = _excelInteropService.GetActiveDocumentBytes();
                 var path = _localFileService.SaveBytesToRepository(recordId!, fileName, fileBytes);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { path }));
             }

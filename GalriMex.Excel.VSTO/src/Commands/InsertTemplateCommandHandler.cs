@@ -19,18 +19,18 @@ namespace GalriMex.Excel.VSTO.Commands
     /// </summary>
     public class InsertTemplateCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
         private readonly CustomPropertyService _customPropertyService;
         private readonly ThisAddIn _addIn;
         private readonly LocalFileService _localFileService;
 
         public InsertTemplateCommandHandler(
-            ExcelInteropService ExcelInteropService,
+            ExcelInteropService excelInteropService,
             CustomPropertyService customPropertyService,
             ThisAddIn addIn,
             LocalFileService localFileService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
             _customPropertyService = customPropertyService;
             _addIn = addIn;
             _localFileService = localFileService;
@@ -78,13 +78,13 @@ namespace GalriMex.Excel.VSTO.Commands
 
             try
             {
-                var preInfo = _ExcelInteropService.GetActiveDocumentInfo();
+                var preInfo = _excelInteropService.GetActiveDocumentInfo();
                 if (preInfo == null)
                 {
                     // No open workbook: create a fresh blank one to insert the
                     // template into rather than failing the command outright.
-                    _ExcelInteropService.CreateNewBlankDocument(recordId: null, fileName: fileName);
-                    preInfo = _ExcelInteropService.GetActiveDocumentInfo();
+                    _excelInteropService.CreateNewBlankDocument(recordId: null, fileName: fileName);
+                    preInfo = _excelInteropService.GetActiveDocumentInfo();
                     if (preInfo == null)
                     {
                         return Task.FromResult(BridgeResponse.Fail(message.Id, Action, "NO_ACTIVE_DOCUMENT",
@@ -97,7 +97,7 @@ namespace GalriMex.Excel.VSTO.Commands
                         "The active workbook is read-only."));
                 }
 
-                _ExcelInteropService.InsertTemplateFromBytes(bytes, fileName);
+                _excelInteropService.InsertTemplateFromBytes(bytes, fileName);
             }
             catch (System.InvalidOperationException ex)
             {
@@ -134,7 +134,7 @@ namespace GalriMex.Excel.VSTO.Commands
                 }
             }
 
-            var info = _ExcelInteropService.GetActiveDocumentInfo();
+            var info = _excelInteropService.GetActiveDocumentInfo();
             return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
             {
                 name = info.Name,

@@ -13,10 +13,10 @@ namespace GalriMex.Excel.VSTO.Commands
     /// </summary>
     public class InsertTextAtSelectionCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
-        public InsertTextAtSelectionCommandHandler(ExcelInteropService ExcelInteropService)
+        private readonly ExcelInteropService _excelInteropService;
+        public InsertTextAtSelectionCommandHandler(ExcelInteropService excelInteropService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
         }
         public string Action => "INSERT_TEXT_AT_SELECTION";
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
@@ -28,7 +28,7 @@ namespace GalriMex.Excel.VSTO.Commands
             string fieldType = message.Payload?["fieldtype"]?.ToString();
             try
             {
-                bool result = _ExcelInteropService.ReplacePlaceholderOrInsertAtSelection(placeholder, text, fieldType);
+                bool result = _excelInteropService.ReplacePlaceholderOrInsertAtSelection(placeholder, text, fieldType);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { result }));
             }
             catch (InvalidOperationException ex)

@@ -15,12 +15,12 @@ namespace GalriMex.Excel.VSTO.Commands
     /// </summary>
     public class LocateRecordCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
         private readonly LocalFileService _localFileService;
 
-        public LocateRecordCommandHandler(ExcelInteropService ExcelInteropService, LocalFileService localFileService)
+        public LocateRecordCommandHandler(ExcelInteropService excelInteropService, LocalFileService localFileService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
             _localFileService = localFileService;
         }
 
@@ -39,7 +39,7 @@ namespace GalriMex.Excel.VSTO.Commands
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action, "UNEXPECTED_ERROR", "Payload is missing \"recordId\"."));
             }
 
-            if (_ExcelInteropService.ActivateIfOpenInThisProcess(recordId, documentNumber))
+            if (_excelInteropService.ActivateIfOpenInThisProcess(recordId, documentNumber))
             {
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
                 {

@@ -18,16 +18,16 @@ namespace GalriMex.Excel.VSTO.Commands
     /// </summary>
     public class OpenDocumentCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
         private readonly CustomPropertyService _customPropertyService;
         private readonly LocalFileService _localFileService;
 
         public OpenDocumentCommandHandler(
-            ExcelInteropService ExcelInteropService,
+            ExcelInteropService excelInteropService,
             CustomPropertyService customPropertyService,
             LocalFileService localFileService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
             _customPropertyService = customPropertyService;
             _localFileService = localFileService;
         }
@@ -77,7 +77,7 @@ namespace GalriMex.Excel.VSTO.Commands
             ActiveDocumentInfo info;
             try
             {
-                info = _ExcelInteropService.OpenDocumentFromBytes(bytes, fileName, recordId, readOnly, properties);
+                info = _excelInteropService.OpenDocumentFromBytes(bytes, fileName, recordId, readOnly, properties);
             }
             catch (LocalCopyLockedException ex)
             {

@@ -17,11 +17,11 @@ namespace GalriMex.Excel.VSTO.Commands
     /// </summary>
     public class OpenLocalCopyCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
 
-        public OpenLocalCopyCommandHandler(ExcelInteropService ExcelInteropService)
+        public OpenLocalCopyCommandHandler(ExcelInteropService excelInteropService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
         }
 
         public string Action => "OPEN_LOCAL_COPY";
@@ -59,7 +59,7 @@ namespace GalriMex.Excel.VSTO.Commands
 
             try
             {
-                var info = _ExcelInteropService.OpenLocalCopy(path, readOnly);
+                var info = _excelInteropService.OpenLocalCopy(path, readOnly);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, info));
             }
             catch (Exception ex)

@@ -10,11 +10,11 @@ namespace GalriMex.Excel.VSTO.Commands
 {
     public class RelocateToRepositoryCommandHandler : ICommandHandler
     {
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
 
-        public RelocateToRepositoryCommandHandler(ExcelInteropService ExcelInteropService)
+        public RelocateToRepositoryCommandHandler(ExcelInteropService excelInteropService)
         {
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
         }
 
         public string Action => "RELOCATE_TO_REPOSITORY";
@@ -36,7 +36,7 @@ namespace GalriMex.Excel.VSTO.Commands
 
             try
             {
-                var path = _ExcelInteropService.RelocateActiveDocumentToRepository(recordId!, fileName);
+                var path = _excelInteropService.RelocateActiveDocumentToRepository(recordId!, fileName);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { path }));
             }
             catch (InvalidOperationException invEx)

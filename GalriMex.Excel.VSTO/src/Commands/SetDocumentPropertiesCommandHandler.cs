@@ -24,18 +24,18 @@ namespace GalriMex.Excel.VSTO.Commands
     public class SetDocumentPropertiesCommandHandler : ICommandHandler
     {
         private readonly CustomPropertyService _customPropertyService;
-        private readonly ExcelInteropService _ExcelInteropService;
+        private readonly ExcelInteropService _excelInteropService;
         private readonly LocalFileService _localFileService;
         private readonly ThisAddIn _addIn;
 
         public SetDocumentPropertiesCommandHandler(
             CustomPropertyService customPropertyService,
-            ExcelInteropService ExcelInteropService,
+            ExcelInteropService excelInteropService,
             LocalFileService localFileService,
             ThisAddIn addIn)
         {
             _customPropertyService = customPropertyService;
-            _ExcelInteropService = ExcelInteropService;
+            _excelInteropService = excelInteropService;
             _localFileService = localFileService;
             _addIn = addIn;
         }
@@ -58,7 +58,7 @@ namespace GalriMex.Excel.VSTO.Commands
 
                 // A read-only document is moved off its read-only source into
                 // the repository first so the stamp can be saved.
-                var activeInfo = _ExcelInteropService.GetActiveDocumentInfo();
+                var activeInfo = _excelInteropService.GetActiveDocumentInfo();
                 if (activeInfo != null && activeInfo.IsReadOnly)
                 {
                     var stampRecordId =
@@ -74,8 +74,8 @@ namespace GalriMex.Excel.VSTO.Commands
 
                     try
                     {
-                        _ExcelInteropService.RelocateActiveDocumentToRepository(stampRecordId);
-                        activeInfo = _ExcelInteropService.GetActiveDocumentInfo();
+                        _excelInteropService.RelocateActiveDocumentToRepository(stampRecordId);
+                        activeInfo = _excelInteropService.GetActiveDocumentInfo();
                     }
                     catch (Exception relocateEx)
                     {

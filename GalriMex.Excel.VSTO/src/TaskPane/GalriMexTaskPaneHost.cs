@@ -333,8 +333,8 @@ namespace GalriMex.Excel.VSTO.TaskPane
                     // Ready skips it, and a faulted Ready throws out of SetWideMode.
                     if (await _wideControl.Ready && dockedPane != null && dockedPane.Control is WebView2HostControl dockedControl && await dockedControl.Ready)
                     {
-                        string route2 = await dockedControl.ExportLocalStorageAsync();
-                        await _wideControl.ImportLocalStorageAsync(route2);
+                        string localStorageJson = await dockedControl.ExportLocalStorageAsync();
+                        await _wideControl.ImportLocalStorageAsync(localStorageJson);
                         // Reload lets the page start again with the imported storage.
                         _wideControl.Reload();
                     }

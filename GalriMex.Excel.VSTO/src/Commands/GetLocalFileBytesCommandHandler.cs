@@ -61,7 +61,7 @@ namespace GalriMex.Excel.VSTO.Commands
                 Workbook workbook = FindOpenWorkbook(path);
                 // The add-in's own save passes the save check, as ExcelInteropService's saves do.
                 ExcelInteropService.SuppressSaveNudge = true;
-                try { ((_Workbook)workbook)?.Save(); }
+                try { workbook?.Save(); }
                 finally { ExcelInteropService.SuppressSaveNudge = false; }
 
                 string name = System.IO.Path.GetFileName(path);

@@ -293,7 +293,7 @@ namespace GalriMex.Excel.VSTO.Integration
                 source = this._addIn.Application.Workbooks.Open(tempFile, ReadOnly: true);
                 // The anchor is captured once, before any copy, so every copy goes directly after
                 // the sheet that was last before the insert.
-                var sheetRef = (object)workbook.Worksheets[workbook.Worksheets.Count];
+                var sheetRef = workbook.Worksheets[workbook.Worksheets.Count];
                 // Sheets are copied from last to first, each placed after the same original last
                 // sheet, so they end up in their source order after it. For example, source sheets
                 // A, B and C are inserted as C, then B before C, then A before B.

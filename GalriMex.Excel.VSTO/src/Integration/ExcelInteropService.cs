@@ -300,8 +300,7 @@ namespace GalriMex.Excel.VSTO.Integration
                 for (int i = source.Worksheets.Count; i >= 1; i--)
                 {
                     var sheet = (Worksheet)source.Worksheets[i];
-                    var after = sheetRef;
-                    sheet.Copy(After: after);
+                    sheet.Copy(After: sheetRef);
                 }
             }
             finally

@@ -68,16 +68,16 @@ namespace GalriMex.Word.VSTO.Commands
                 {
                     // Pick the record id: prefer GalriMex_RecordId, fall back to CyreZo_ID
                     string recordId = null;
-                    string fileName;
+                    string idValue;
                     // An empty value counts as absent, so an empty GalriMex_RecordId falls through
                     // to CyreZo_ID.
-                    if (properties.TryGetValue("GalriMex_RecordId", out fileName) && !string.IsNullOrEmpty(fileName))
+                    if (properties.TryGetValue("GalriMex_RecordId", out idValue) && !string.IsNullOrEmpty(idValue))
                     {
-                        recordId = fileName;
+                        recordId = idValue;
                     }
-                    else if (properties.TryGetValue("CyreZo_ID", out fileName) && !string.IsNullOrEmpty(fileName))
+                    else if (properties.TryGetValue("CyreZo_ID", out idValue) && !string.IsNullOrEmpty(idValue))
                     {
-                        recordId = fileName;
+                        recordId = idValue;
                     }
 
                     if (string.IsNullOrEmpty(recordId))

@@ -552,14 +552,14 @@ namespace GalriMex.Word.VSTO.Integration
                 object matchWildcardsFalse = false;
                 object matchSoundsLikeFalse = false;
                 object findAllWordFormsFalse = false;
-                object replaceOnceOnly = true;
+                object forwardTrue = true;
                 object wdFindContinue = WdFindWrap.wdFindContinue;
-                object matchKashidaFalse = false;
+                object formatFalse = false;
                 object wdReplaceAll = WdReplace.wdReplaceAll;
 
                 // Execute arguments are positional: the seventh is Forward and the ninth is
-                // Format, whatever the local names say. Continuing wrap with ReplaceAll covers the
-                // whole document. The result is true when at least one match was found.
+                // Format. Continuing wrap with ReplaceAll covers the whole document. The result is
+                // true when at least one match was found.
                 replaced = find.Execute(
                     ref findText,
                     ref matchCaseFalse,
@@ -567,9 +567,9 @@ namespace GalriMex.Word.VSTO.Integration
                     ref matchWildcardsFalse,
                     ref matchSoundsLikeFalse,
                     ref findAllWordFormsFalse,
-                    ref replaceOnceOnly,
+                    ref forwardTrue,
                     ref wdFindContinue,
-                    ref matchKashidaFalse,
+                    ref formatFalse,
                     ref replaceWith,
                     ref wdReplaceAll,
                     ref missing,

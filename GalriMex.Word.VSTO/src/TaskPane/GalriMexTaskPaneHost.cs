@@ -135,9 +135,9 @@ namespace GalriMex.Word.VSTO.TaskPane
                 // Readiness is read only if it finished within the 8000 ms cap. A false result or
                 // a timeout skips the extra 3000 ms keep-alive. The probe window stays open until
                 // Dispose either way.
-                bool host = (await Task.WhenAny(readyWatcher, timeoutWatcher)) == readyWatcher
+                bool ready = (await Task.WhenAny(readyWatcher, timeoutWatcher)) == readyWatcher
                     && await readyWatcher;
-                if (host)
+                if (ready)
                 {
                     await Task.Delay(3000);
                 }

@@ -963,17 +963,17 @@ namespace GalriMex.Word.VSTO.TaskPane
                     return;
                 }
 
-                string snippet = null;
+                string rawString = null;
                 try
                 {
-                    // Throws when the message is not a string. snippet then stays null.
-                    snippet = e.TryGetWebMessageAsString();
+                    // Throws when the message is not a string. rawString then stays null.
+                    rawString = e.TryGetWebMessageAsString();
                 }
                 catch
                 {
                 }
 
-                if (ConnectionEndpointResolver.IsRetryMessage(rawJson, snippet))
+                if (ConnectionEndpointResolver.IsRetryMessage(rawJson, rawString))
                 {
                     await RetryConnectionAsync();
                     return;

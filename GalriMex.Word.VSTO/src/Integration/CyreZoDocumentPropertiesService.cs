@@ -244,7 +244,7 @@ namespace GalriMex.Word.VSTO.Integration
                     fallbackMetadata != null && fallbackMetadata.TryGetValue("document_name", out var dn) ? dn : (props.TryGetValue("GalriMex_TemplateName", out var ltn) ? ltn : ""),
                 ["CyreZo_Period"] =
                     fallbackMetadata != null && fallbackMetadata.TryGetValue("year", out var y) ? y : "",
-                ["CyreZo_UDIN"] = props.TryGetValue("GalriMex_DocNumber", out var ldn2) ? ldn2 : (fallbackMetadata != null && fallbackMetadata.TryGetValue("document_number", out var dno) ? dno : ""),
+                ["CyreZo_UDIN"] = props.TryGetValue("GalriMex_DocNumber", out var ldn) ? ldn : (fallbackMetadata != null && fallbackMetadata.TryGetValue("document_number", out var dno) ? dno : ""),
             };
 
             // TemplateID and DocumentVersion are written only when the legacy property exists,

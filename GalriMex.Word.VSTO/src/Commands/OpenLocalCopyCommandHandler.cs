@@ -35,7 +35,7 @@ namespace GalriMex.Word.VSTO.Commands
                     null));
             }
 
-            var readOnly = (bool?)message.Payload?["readOnly"]?.Value<bool?>() ?? false;
+            var readOnly = message.Payload?["readOnly"]?.Value<bool?>() ?? false;
             var properties = (message.Payload?["properties"] as Newtonsoft.Json.Linq.JObject)
                 ?.ToObject<System.Collections.Generic.Dictionary<string, string>>();
             OoxmlCustomPropertyWriter.TryWriteProperties(path!, properties);

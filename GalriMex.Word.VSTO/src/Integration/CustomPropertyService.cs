@@ -60,7 +60,7 @@ namespace GalriMex.Word.VSTO.Integration
             {
                 // Non-string values are returned as their ToString text, and a null value becomes
                 // an empty string.
-                rawProps[prop.Name] = ((object)prop.Value)?.ToString() ?? string.Empty;
+                rawProps[prop.Name] = prop.Value?.ToString() ?? string.Empty;
             }
 
             var chunkedKeysToSkip = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -6,7 +6,7 @@ using GalriMex.Word.VSTO.Integration;
 
 namespace GalriMex.Word.VSTO.Commands
 {
-    /// <summary>Returns the full path of the active Word document (RF-08-02).</summary>
+    /// <summary>Returns the full path of the active Word document.</summary>
     public class GetActiveDocumentPathCommandHandler : ICommandHandler
     {
         private readonly WordInteropService _wordInteropService;

@@ -11,8 +11,8 @@ using GalriMex.Word.VSTO.Integration;
 namespace GalriMex.Word.VSTO.Commands
 {
     /// <summary>
-    /// Inserts a .docx's content into the ACTIVE Word document (G-V2, BF-03:
-    /// insert-into-current-document, not replace-from-file).
+    /// Inserts a .docx's content into the ACTIVE Word document
+    /// (insert-into-current-document, not replace-from-file).
     /// </summary>
     /// <remarks>
     /// When no document is open, a new blank document is created first.  A file Word

@@ -12,7 +12,7 @@ using GalriMex.Word.VSTO.Integration;
 namespace GalriMex.Word.VSTO.Commands
 {
     /// <summary>
-    /// Stamps GalriMex_* custom properties onto the active document (RF-05-04, RF-07-01).
+    /// Stamps GalriMex_* custom properties onto the active document.
     /// </summary>
     /// <remarks>
     /// A read-only active document is first relocated into the local repository under
@@ -107,7 +107,7 @@ namespace GalriMex.Word.VSTO.Commands
                 _customPropertyService.WriteProperties(properties);
 
                 // Mirror the just-stamped GalriMex_* status to the working folder's
-                // sidecar (RF-10-04) when the active document actually lives under the
+                // sidecar when the active document actually lives under the
                 // configured work folder.
                 MirrorSidecarIfUnderRepository(activeInfo);
 
@@ -155,7 +155,7 @@ namespace GalriMex.Word.VSTO.Commands
 
         /// <summary>
         /// Mirrors the just-stamped upload status to the working folder's sidecar
-        /// (RF-10-04) when the document being stamped actually lives under the
+        /// when the document being stamped actually lives under the
         /// configured work folder.
         /// </summary>
         private void MirrorSidecarIfUnderRepository(ActiveDocumentInfo activeInfo)

@@ -211,7 +211,7 @@ namespace GalriMex.Word.VSTO.TaskPane
 
             _webView = CreateWebViewControl(bgBase);
 
-            // Premium UI Loading Panel
+            // Loading panel
             _loadingPanel = new Panel
             {
                 Dock = DockStyle.Fill,
@@ -247,7 +247,7 @@ namespace GalriMex.Word.VSTO.TaskPane
                 Location = new Point(68, 44)
             };
 
-            // Premium UI Error Panel
+            // Error panel
             _errorPanel = new Panel
             {
                 Dock = DockStyle.Fill,

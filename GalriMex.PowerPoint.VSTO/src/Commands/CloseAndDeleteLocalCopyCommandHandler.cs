@@ -9,11 +9,11 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 {
     public class CloseAndDeleteLocalCopyCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
 
-        public CloseAndDeleteLocalCopyCommandHandler(PowerPointInteropService PowerPointInteropService)
+        public CloseAndDeleteLocalCopyCommandHandler(PowerPointInteropService powerPointInteropService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
         }
 
         public string Action => "CLOSE_AND_DELETE_LOCAL_COPY";
@@ -31,7 +31,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             try
             {
-                _PowerPointInteropService.CloseActiveDocumentAndDeleteLocalCopy(recordId);
+                _powerPointInteropService.CloseActiveDocumentAndDeleteLocalCopy(recordId);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action));
             }
             catch (InvalidOperationException ex)

@@ -243,18 +243,18 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
     public class GetActiveDocumentCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
 
-        public GetActiveDocumentCommandHandler(PowerPointInteropService PowerPointInteropService)
+        public GetActiveDocumentCommandHandler(PowerPointInteropService powerPointInteropService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
         }
 
         public string Action => "GET_ACTIVE_DOCUMENT";
 
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
-            var info = _PowerPointInteropService.GetActiveDocumentInfo();
+            var info = _powerPointInteropService.GetActiveDocumentInfo();
             if (info == null)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action, "NO_ACTIVE_DOCUMENT", "No document is currently open in Word."));
@@ -266,18 +266,18 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
     public class GetActiveDocumentPathCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
 
-        public GetActiveDocumentPathCommandHandler(PowerPointInteropService PowerPointInteropService)
+        public GetActiveDocumentPathCommandHandler(PowerPointInteropService powerPointInteropService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
         }
 
         public string Action => "GET_ACTIVE_DOCUMENT_PATH";
 
         public Task<BridgeResponse> HandleAsync(BridgeMessage message, CancellationToken cancellationToken)
         {
-            var active = _PowerPointInteropService.GetActiveDocumentInfo();
+            var active = _powerPointInteropService.GetActiveDocumentInfo();
             if (active == null)
             {
                 return Task.FromResult(BridgeResponse.Fail(message.Id, Action, "NO_ACTIVE_DOCUMENT", "No document is currently open in Word."));
@@ -295,11 +295,11 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
     public class GetActiveDocumentBytesCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
 
-        public GetActiveDocumentBytesCommandHandler(PowerPointInteropService PowerPointInteropService)
+        public GetActiveDocumentBytesCommandHandler(PowerPointInteropService powerPointInteropService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
         }
 
         public string Action => "GET_ACTIVE_DOCUMENT_BYTES";
@@ -311,7 +311,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 // The service signals that no presentation is open with InvalidOperationException,
                 // which maps to NO_ACTIVE_DOCUMENT. Any other failure maps to
                 // DOCUMENT_OPEN_FAILED.
-                var (bytes, fileName) = _PowerPointInteropService.GetActiveDocumentBytes();
+                var (bytes, fileName) = _powerPointInteropService.GetActiveDocumentBytes();
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
                 {
                     contentBase64 = Convert.ToBase64String(bytes),

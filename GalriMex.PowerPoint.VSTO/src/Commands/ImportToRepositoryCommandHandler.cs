@@ -10,13 +10,13 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 {
     public class ImportToRepositoryCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
         private readonly LocalFileService _localFileService;
 
-        public ImportToRepositoryCommandHandler(PowerPointInteropService PowerPointInteropService,
+        public ImportToRepositoryCommandHandler(PowerPointInteropService powerPointInteropService,
                                                 LocalFileService localFileService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
             _localFileService = localFileService;
         }
 
@@ -35,7 +35,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             try
             {
-                var (docBytes, fileName) = _PowerPointInteropService.GetActiveDocumentBytes();
+                var (docBytes, fileName) = _powerPointInteropService.GetActiveDocumentBytes();
                 var repositoryPath = _localFileService.SaveBytesToRepository(recordId, fileName, docBytes);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { localFilePath = repositoryPath }));
             }

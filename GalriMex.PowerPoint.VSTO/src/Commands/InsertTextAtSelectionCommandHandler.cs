@@ -9,11 +9,11 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 {
     public class InsertTextAtSelectionCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
 
-        public InsertTextAtSelectionCommandHandler(PowerPointInteropService PowerPointInteropService)
+        public InsertTextAtSelectionCommandHandler(PowerPointInteropService powerPointInteropService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
         }
 
         public string Action => "INSERT_TEXT_AT_SELECTION";
@@ -29,7 +29,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             try
             {
-                bool inserted = _PowerPointInteropService.ReplacePlaceholderOrInsertAtSelection(placeholder, text);
+                bool inserted = _powerPointInteropService.ReplacePlaceholderOrInsertAtSelection(placeholder, text);
 
                 return Task.FromResult(
                     BridgeResponse.Ok(message.Id, Action, new { inserted }));

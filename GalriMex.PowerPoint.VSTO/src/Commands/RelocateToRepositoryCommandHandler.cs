@@ -9,11 +9,11 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 {
     public class RelocateToRepositoryCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
 
-        public RelocateToRepositoryCommandHandler(PowerPointInteropService PowerPointInteropService)
+        public RelocateToRepositoryCommandHandler(PowerPointInteropService powerPointInteropService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
         }
 
         public string Action => "RELOCATE_TO_REPOSITORY";
@@ -33,7 +33,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             try
             {
-                var newPath = _PowerPointInteropService.RelocateActiveDocumentToRepository(recordId, fileName);
+                var newPath = _powerPointInteropService.RelocateActiveDocumentToRepository(recordId, fileName);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { localFilePath = newPath }));
             }
             catch (InvalidOperationException ex)

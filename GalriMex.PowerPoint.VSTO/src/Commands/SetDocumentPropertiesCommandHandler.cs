@@ -15,14 +15,14 @@ namespace GalriMex.PowerPoint.VSTO.Commands
     public class SetDocumentPropertiesCommandHandler : ICommandHandler
     {
         private readonly CustomPropertyService _customPropertyService;
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
         private readonly LocalFileService _localFileService;
         private readonly ThisAddIn _addIn;
 
-        public SetDocumentPropertiesCommandHandler(CustomPropertyService customPropertyService, PowerPointInteropService PowerPointInteropService, LocalFileService localFileService, ThisAddIn addIn)
+        public SetDocumentPropertiesCommandHandler(CustomPropertyService customPropertyService, PowerPointInteropService powerPointInteropService, LocalFileService localFileService, ThisAddIn addIn)
         {
             _customPropertyService  = customPropertyService;
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
             _localFileService       = localFileService;
             _addIn                  = addIn;
         }
@@ -44,7 +44,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 Dictionary<string, string> properties =
                     propsToken.ToObject<Dictionary<string, string>>();
 
-                ActiveDocumentInfo activeInfo = _PowerPointInteropService.GetActiveDocumentInfo();
+                ActiveDocumentInfo activeInfo = _powerPointInteropService.GetActiveDocumentInfo();
                 if (activeInfo != null && activeInfo.IsReadOnly)
                 {
                     // Resolve the record id from either of the profile's two identity
@@ -73,8 +73,8 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
                     try
                     {
-                        _PowerPointInteropService.RelocateActiveDocumentToRepository(recordId, null);
-                        activeInfo = _PowerPointInteropService.GetActiveDocumentInfo();
+                        _powerPointInteropService.RelocateActiveDocumentToRepository(recordId, null);
+                        activeInfo = _powerPointInteropService.GetActiveDocumentInfo();
                     }
                     catch (Exception relocateEx)
                     {
@@ -208,11 +208,11 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
     public class CreateBlankDocumentCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
 
-        public CreateBlankDocumentCommandHandler(PowerPointInteropService PowerPointInteropService)
+        public CreateBlankDocumentCommandHandler(PowerPointInteropService powerPointInteropService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
         }
 
         public string Action => "CREATE_BLANK_DOCUMENT";
@@ -221,20 +221,20 @@ namespace GalriMex.PowerPoint.VSTO.Commands
         {
             string recordId = message.Payload?["recordId"]?.ToString();
             string fileName = message.Payload?["fileName"]?.ToString();
-            _PowerPointInteropService.CreateNewBlankDocument(recordId, fileName);
+            _powerPointInteropService.CreateNewBlankDocument(recordId, fileName);
             return Task.FromResult(BridgeResponse.Ok(message.Id, Action));
         }
     }
 
     public class OpenDocumentCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
         private readonly CustomPropertyService    _customPropertyService;
         private readonly LocalFileService         _localFileService;
 
-        public OpenDocumentCommandHandler(PowerPointInteropService PowerPointInteropService, CustomPropertyService customPropertyService, LocalFileService localFileService)
+        public OpenDocumentCommandHandler(PowerPointInteropService powerPointInteropService, CustomPropertyService customPropertyService, LocalFileService localFileService)
         {
-            _PowerPointInteropService  = PowerPointInteropService;
+            _powerPointInteropService  = powerPointInteropService;
             _customPropertyService   = customPropertyService;
             _localFileService        = localFileService;
         }
@@ -286,7 +286,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             ActiveDocumentInfo info;
             try
             {
-                info = _PowerPointInteropService.OpenDocumentFromBytes(bytes, fileName, recordId, readOnly, properties);
+                info = _powerPointInteropService.OpenDocumentFromBytes(bytes, fileName, recordId, readOnly, properties);
             }
             catch (LocalCopyLockedException lockedEx)
             {
@@ -311,14 +311,14 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
     public class InsertTemplateCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
         private readonly CustomPropertyService    _customPropertyService;
         private readonly ThisAddIn                _addIn;
         private readonly LocalFileService         _localFileService;
 
-        public InsertTemplateCommandHandler(PowerPointInteropService PowerPointInteropService, CustomPropertyService customPropertyService, ThisAddIn addIn, LocalFileService localFileService)
+        public InsertTemplateCommandHandler(PowerPointInteropService powerPointInteropService, CustomPropertyService customPropertyService, ThisAddIn addIn, LocalFileService localFileService)
         {
-            _PowerPointInteropService  = PowerPointInteropService;
+            _powerPointInteropService  = powerPointInteropService;
             _customPropertyService   = customPropertyService;
             _addIn                   = addIn;
             _localFileService        = localFileService;
@@ -368,11 +368,11 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             try
             {
-                ActiveDocumentInfo doc = _PowerPointInteropService.GetActiveDocumentInfo();
+                ActiveDocumentInfo doc = _powerPointInteropService.GetActiveDocumentInfo();
                 if (doc == null)
                 {
-                    _PowerPointInteropService.CreateNewBlankDocument(null, fileName);
-                    doc = _PowerPointInteropService.GetActiveDocumentInfo();
+                    _powerPointInteropService.CreateNewBlankDocument(null, fileName);
+                    doc = _powerPointInteropService.GetActiveDocumentInfo();
                     if (doc == null)
                     {
                         return Task.FromResult(BridgeResponse.Fail(message.Id, Action,
@@ -386,7 +386,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                         "DOCUMENT_READ_ONLY", "The active presentation is read-only."));
                 }
 
-                _PowerPointInteropService.InsertTemplateFromBytes(bytes, fileName);
+                _powerPointInteropService.InsertTemplateFromBytes(bytes, fileName);
             }
             catch (InvalidOperationException ex)
             {
@@ -424,7 +424,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 }
             }
 
-            ActiveDocumentInfo inserted = _PowerPointInteropService.GetActiveDocumentInfo();
+            ActiveDocumentInfo inserted = _powerPointInteropService.GetActiveDocumentInfo();
             return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
             {
                 name                   = inserted.Name,
@@ -440,12 +440,12 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
     public class LocateRecordCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
         private readonly LocalFileService         _localFileService;
 
-        public LocateRecordCommandHandler(PowerPointInteropService PowerPointInteropService, LocalFileService localFileService)
+        public LocateRecordCommandHandler(PowerPointInteropService powerPointInteropService, LocalFileService localFileService)
         {
-            _PowerPointInteropService  = PowerPointInteropService;
+            _powerPointInteropService  = powerPointInteropService;
             _localFileService        = localFileService;
         }
 
@@ -462,7 +462,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                     "UNEXPECTED_ERROR", "Payload is missing \"recordId\"."));
             }
 
-            if (_PowerPointInteropService.ActivateIfOpenInThisProcess(recordId, lookupNumber))
+            if (_powerPointInteropService.ActivateIfOpenInThisProcess(recordId, lookupNumber))
             {
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new { source = "OpenInThisProcess" }));
             }
@@ -484,11 +484,11 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
     public class OpenLocalCopyCommandHandler : ICommandHandler
     {
-        private readonly PowerPointInteropService _PowerPointInteropService;
+        private readonly PowerPointInteropService _powerPointInteropService;
 
-        public OpenLocalCopyCommandHandler(PowerPointInteropService PowerPointInteropService)
+        public OpenLocalCopyCommandHandler(PowerPointInteropService powerPointInteropService)
         {
-            _PowerPointInteropService = PowerPointInteropService;
+            _powerPointInteropService = powerPointInteropService;
         }
 
         public string Action => "OPEN_LOCAL_COPY";
@@ -526,7 +526,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             try
             {
-                ActiveDocumentInfo info = _PowerPointInteropService.OpenLocalCopy(path, readOnly);
+                ActiveDocumentInfo info = _powerPointInteropService.OpenLocalCopy(path, readOnly);
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, info));
             }
             catch (Exception ex)

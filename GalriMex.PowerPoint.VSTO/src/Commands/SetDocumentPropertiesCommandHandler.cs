@@ -56,9 +56,9 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                     {
                         // resolved from GalriMex_RecordId
                     }
-                    else if (properties.TryGetValue("CyreZo_ID", out string wdId))
+                    else if (properties.TryGetValue("CyreZo_ID", out string cyreZoId))
                     {
-                        recordId = wdId;
+                        recordId = cyreZoId;
                     }
                     else
                     {

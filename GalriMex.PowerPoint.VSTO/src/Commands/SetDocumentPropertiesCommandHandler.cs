@@ -97,12 +97,12 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             }
             catch (InvalidOperationException ex)
             {
-                string traceExType = FormatDiagnosticDetail(ex);
+                string diagnosticDetail = FormatDiagnosticDetail(ex);
                 string errCode = ex.Message == "No active document to stamp properties on."
                     ? "NO_ACTIVE_DOCUMENT"
                     : "DOCUMENT_SAVE_FAILED";
                 return Task.FromResult(BridgeResponse.Fail(message.Id,
-                    Action, errCode, traceExType));
+                    Action, errCode, diagnosticDetail));
             }
             catch (Exception ex)
             {

@@ -270,16 +270,16 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             if (!CrossAppOpenService.IsNativeToHost(CrossAppOpenService.HostApp.PowerPoint, fileName))
             {
-                CrossAppOpenService.Result ext = CrossAppOpenService.SaveAndLaunchExternally(
+                CrossAppOpenService.Result handoff = CrossAppOpenService.SaveAndLaunchExternally(
                     _localFileService, bytes, fileName, recordId, properties);
-                if (!ext.Success)
-                    return Task.FromResult(BridgeResponse.Fail(message.Id, Action, ext.ErrorCode, ext.ErrorMessage));
+                if (!handoff.Success)
+                    return Task.FromResult(BridgeResponse.Fail(message.Id, Action, handoff.ErrorCode, handoff.ErrorMessage));
 
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
                 {
                     handedOffExternally = true,
-                    path                = ext.Path,
-                    extension           = ext.Extension,
+                    path                = handoff.Path,
+                    extension           = handoff.Extension,
                 }));
             }
 
@@ -353,16 +353,16 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             if (!CrossAppOpenService.IsNativeToHost(CrossAppOpenService.HostApp.PowerPoint, fileName))
             {
-                CrossAppOpenService.Result ext = CrossAppOpenService.SaveAndLaunchExternally(
+                CrossAppOpenService.Result handoff = CrossAppOpenService.SaveAndLaunchExternally(
                     _localFileService, bytes, fileName, null, properties);
-                if (!ext.Success)
-                    return Task.FromResult(BridgeResponse.Fail(message.Id, Action, ext.ErrorCode, ext.ErrorMessage));
+                if (!handoff.Success)
+                    return Task.FromResult(BridgeResponse.Fail(message.Id, Action, handoff.ErrorCode, handoff.ErrorMessage));
 
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
                 {
                     handedOffExternally = true,
-                    path                = ext.Path,
-                    extension           = ext.Extension,
+                    path                = handoff.Path,
+                    extension           = handoff.Extension,
                 }));
             }
 
@@ -512,15 +512,15 @@ namespace GalriMex.PowerPoint.VSTO.Commands
 
             if (!CrossAppOpenService.IsNativeToHost(CrossAppOpenService.HostApp.PowerPoint, path))
             {
-                CrossAppOpenService.Result ext = CrossAppOpenService.LaunchExistingPathExternally(path);
-                if (!ext.Success)
-                    return Task.FromResult(BridgeResponse.Fail(message.Id, Action, ext.ErrorCode, ext.ErrorMessage));
+                CrossAppOpenService.Result handoff = CrossAppOpenService.LaunchExistingPathExternally(path);
+                if (!handoff.Success)
+                    return Task.FromResult(BridgeResponse.Fail(message.Id, Action, handoff.ErrorCode, handoff.ErrorMessage));
 
                 return Task.FromResult(BridgeResponse.Ok(message.Id, Action, new
                 {
                     handedOffExternally = true,
-                    path                = ext.Path,
-                    extension           = ext.Extension,
+                    path                = handoff.Path,
+                    extension           = handoff.Extension,
                 }));
             }
 

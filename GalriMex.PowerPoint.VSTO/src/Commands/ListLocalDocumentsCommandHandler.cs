@@ -41,7 +41,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 _localFileService.EnsureRootFolderExists();
 
                 var documents = Directory.EnumerateFiles(_localFileService.RootFolder)
-                    .Where(IsSupportedWordFile)
+                    .Where(IsSupportedPresentationFile)
                     .Select(ReadDocument)
                     .OrderByDescending(d => d.LastWriteTimeUtc)
                     .ToList();
@@ -59,7 +59,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
             }
         }
 
-        private static bool IsSupportedWordFile(string path)
+        private static bool IsSupportedPresentationFile(string path)
         {
             var name = Path.GetFileName(path);
 

@@ -85,7 +85,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 Get(props, "CyreZo_DocumentName"),
                 Get(props, "GalriMex_TemplateName"),
                 Path.GetFileNameWithoutExtension(path));
-            var documentVersion = FirstNonEmpty(
+            var udin = FirstNonEmpty(
                 Get(props, "CyreZo_UDIN"),
                 Get(props, "GalriMex_DocNumber"));
             var openStatus = _interopService?.GetDocumentOpenStatus(path) ?? (false, false);
@@ -106,7 +106,7 @@ namespace GalriMex.PowerPoint.VSTO.Commands
                 DocumentName = documentName,
                 Period = Get(props, "CyreZo_Period"),
                 CyreZoId = recordId,
-                Udin = documentVersion,
+                Udin = udin,
                 TemplateId = FirstNonEmpty(Get(props, "CyreZo_TemplateID"), Get(props, "GalriMex_TemplateId")),
                 Project = Get(props, "CyreZo_Project"),
                 Task = Get(props, "CyreZo_Task"),

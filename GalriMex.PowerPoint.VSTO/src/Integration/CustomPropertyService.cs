@@ -160,7 +160,7 @@ public class CustomPropertyService
         {
             // Only letters, digits, '_' and '-' are allowed inside the braces, with optional
             // surrounding whitespace. "{{ client_name }}" yields "client_name".
-            var importRegex = new System.Text.RegularExpressions.Regex(@"\{\{\s*([A-Za-z0-9_\-]+)\s*\}\}");
+            var placeholderRegex = new System.Text.RegularExpressions.Regex(@"\{\{\s*([A-Za-z0-9_\-]+)\s*\}\}");
             foreach (Slide slide in presentation.Slides)
             {
                 try
@@ -175,7 +175,7 @@ public class CustomPropertyService
                                 continue;
                             var text = shape.TextFrame.TextRange.Text;
                             if (string.IsNullOrEmpty(text) || !text.Contains("{{")) continue;
-                            foreach (System.Text.RegularExpressions.Match m in importRegex.Matches(text))
+                            foreach (System.Text.RegularExpressions.Match m in placeholderRegex.Matches(text))
                             {
                                 if (m.Success && m.Groups.Count > 1)
                                 {

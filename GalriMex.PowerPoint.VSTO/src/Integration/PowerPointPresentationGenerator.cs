@@ -85,7 +85,6 @@ namespace GalriMex.PowerPoint.VSTO.Integration
         private void ProcessConditionalSlides(List<ConditionDefinition> conditions, Dictionary<string, object> data, PowerPointInsertResult result)
         {
             if (conditions == null || conditions.Count == 0) return;
-            var resolver = new PowerPointTargetResolver(_presentation);
 
             foreach (var cond in conditions)
             {

@@ -329,12 +329,10 @@ namespace GalriMex.PowerPoint.VSTO.TaskPane
                     // the freshly-created wide one so the user doesn't have to log in again.
                     if (await _wideControl.Ready && dockedPane != null)
                     {
-                        UserControl asUserControl = dockedPane.Control;
-                        WebView2HostControl dockedControl = asUserControl as WebView2HostControl;
+                        WebView2HostControl dockedControl = dockedPane.Control as WebView2HostControl;
                         if (dockedControl != null)
                         {
-                            bool dockedReady = await dockedControl.Ready;
-                            if (dockedReady)
+                            if (await dockedControl.Ready)
                             {
                                 var localStorageJson = await dockedControl.ExportLocalStorageAsync();
                                 await _wideControl.ImportLocalStorageAsync(localStorageJson);

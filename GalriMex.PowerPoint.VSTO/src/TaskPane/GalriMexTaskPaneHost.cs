@@ -635,7 +635,7 @@ namespace GalriMex.PowerPoint.VSTO.TaskPane
         /// </summary>
         private string ResolveRouteUrl(string route)
         {
-            string resolvedRoute = RouteResolver.ResolveRouteUrl(
+            string resolvedUrl = RouteResolver.ResolveRouteUrl(
                 _configuration.WebAppUrl, route,
                 NativeThemeUtility.IsDarkThemeActive() ? "dark" : "light");
 
@@ -643,20 +643,20 @@ namespace GalriMex.PowerPoint.VSTO.TaskPane
             // page as a native-authenticated shell.
             if (_addIn.HasLiveExplicitLogin || _addIn.IsLoggedIn)
             {
-                if (!string.IsNullOrEmpty(resolvedRoute))
+                if (!string.IsNullOrEmpty(resolvedUrl))
                 {
-                    var builder = new UriBuilder(resolvedRoute);
+                    var builder = new UriBuilder(resolvedUrl);
                     // UriBuilder.Query returns a leading '?', and the setter adds one. Trimming it
                     // here prevents a doubled "??".
                     var currentQuery = builder.Query.TrimStart('?');
                     builder.Query = string.IsNullOrEmpty(currentQuery)
                         ? "nativeSessionActive=1"
                         : currentQuery + "&nativeSessionActive=1";
-                    resolvedRoute = builder.Uri.ToString();
+                    resolvedUrl = builder.Uri.ToString();
                 }
             }
 
-            return resolvedRoute;
+            return resolvedUrl;
         }
 
         public Task<DocumentArchiveLifecycleState> GetDocumentArchiveLifecycleStateAsync(string recordId)
